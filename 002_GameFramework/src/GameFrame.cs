@@ -160,7 +160,7 @@ namespace GameFramework
                 if (UpdateThread != null)
                 {
                     FrameworkGameMan.AbortAllThreads();
-                    UpdateThread.Abort();
+                    UpdateThreadExit.Set(); UpdateThreadStart.Set(); UpdateThread.Join();
                 }
             }
         }
@@ -168,11 +168,11 @@ namespace GameFramework
         #endregion
         private void StartThread()
         {
-            // The update thread is pinned to hardware thread 4. It loops forever and ends only
-            // through Abort.
+            // The update thread is pinned to hardware thread 4. It loops until UpdateThreadExit is
+            // set.
             Thread.CurrentThread.SetProcessorAffinity(new int[] { 4 });
 
-            while (true)
+            while (!UpdateThreadExit.WaitOne(0))
             {
                 ThreadUpdate();
             }
@@ -184,6 +184,7 @@ namespace GameFramework
                 // Blocks until the draw thread releases one tick, so an update never overlaps the
                 // copy into render structs.
                 UpdateThreadStart.WaitOne();             
+                if (UpdateThreadExit.WaitOne(0)) return;
             }
             
             // The previous state is saved before the new read, so button edges compare consecutive
@@ -203,12 +204,12 @@ namespace GameFramework
         }
         protected override void Update(GameTime gameTime)
         {
-            // On quit, the helper threads and the update thread are aborted and rumble is stopped
+            // On quit, the helper threads and the update thread are stopped and rumble is stopped
             // before exiting.
             if (FrameworkGameMan.QuitRequested == true)
             {
                 FrameworkGameMan.AbortAllThreads();
-                UpdateThread.Abort();
+                UpdateThreadExit.Set(); UpdateThreadStart.Set(); UpdateThread.Join();
                 FrameworkGameMan.StopRumble();
                 this.Exit();
             }

@@ -30,7 +30,7 @@ namespace GameFramework
 			MoveVec = GPS.ThumbSticks.Left;
 			// On side-on custom cameras the sticks are turned a quarter turn, so (x, y) becomes
 			// (y, -x); e.g. full right (1, 0) becomes (0, -1).
-			if (GameFrame.GameCamera.SideOnCamera[(int)GameFrame.GameSettings.CameraMode] && GameFrame.GameCamera.mMode == GameCamera.Mode.eCustom)
+			if (GameFrame.GameCamera.SideOnCamera[(int)GameFrame.GameSettings.CameraMode] && GameFrame.GameCamera.mMode == Camera.CameraMode.Normal)
 			{
 				ThrowVec.X = GPS.ThumbSticks.Right.Y;
 				ThrowVec.Y = -GPS.ThumbSticks.Right.X;

@@ -13,6 +13,7 @@ namespace GameFramework
                 // instead of ending the process unhandled.
                 using (GameFrame game = new GameFrame())
                 {
+                    game.RegisterManagers(new FrameworkGameManager(), new FrameworkMenuManager());
                     game.Run();
                 }
             }

@@ -317,7 +317,7 @@ namespace GameFramework
         //Check if a sphere is in the view frustrum
         public bool SphereIntersects(ref BoundingSphere Sphere)
         {
-            return (Sphere.Intersects(ViewFrustum));
+            return (ViewFrustum.Intersects(Sphere));
         }
 
         //Check where a ray intersects with the view frustrum
@@ -326,7 +326,17 @@ namespace GameFramework
             // Returns -1 when the ray misses the frustum. Otherwise it returns the distance along
             // the ray to where it meets the frustum.
             float? rayDistance = -1.0f;
-            rayDistance = TargRay.Intersects(ViewFrustum);
+            // The ray is clipped against each plane (normals face outward): it enters where it
+            // crosses an inward-facing plane last and leaves where it crosses an outward one first.
+            float Enter = 0.0f, Leave = float.MaxValue;
+            foreach (Plane P in ViewFrustumPlanes)
+            {
+                float Facing = Vector3.Dot(P.Normal, TargRay.Direction), Dist = P.DotCoordinate(TargRay.Position);
+                if (Facing == 0.0f) { if (Dist > 0.0f) Leave = -1.0f; }
+                else if (Facing < 0.0f) Enter = Math.Max(Enter, -Dist / Facing);
+                else Leave = Math.Min(Leave, -Dist / Facing);
+            }
+            rayDistance = (Enter <= Leave) ? Enter : (float?)null;
             if (!rayDistance.HasValue)
             {
                 return -1.0f;
