@@ -742,7 +742,7 @@ namespace JaltaFen
         {
             if (FluidSim2 != null && FluidSim2.VortonThread != null)
             {
-                FluidSim2.VortonThread.Abort();
+                FluidSim2.VortonThreadExit.Set(); FluidSim2.VortonThreadStart.Set(); FluidSim2.VortonThread.Join();
             }
         }
 
@@ -1432,7 +1432,7 @@ namespace JaltaFen
 
             float[] SplitDepths = splitDepths;
             NumSplits = 3;
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.none)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.Normal)
             {
                 // Single split outside the countdown, or during the intro.
                 if ((Game.GameMan.GameState != GameManager.eGameState.WaitingForStart) 
@@ -1568,10 +1568,10 @@ namespace JaltaFen
 
             // In level-editor camera mode there are no shadows. The occlusion target stays white,
             // meaning fully lit, and only the camera transform is restored.
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.textDisp)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.LevelEditing)
             {
                 Players[0].UpdateGameCamera();
-                GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FullScreen, false);
+                GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, false);
 
                 return;
             }
@@ -1604,12 +1604,12 @@ namespace JaltaFen
                     // Render to the left region of the backbuffer.
                     if (J == 0)
                     {
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Left, false);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Left, false);
                     }
                     // Render to the right region of the backbuffer.
                     else
                     {
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Right, false);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Right, false);
                     }
 
                     for (int i = 0; i < 3; i++)
@@ -1679,7 +1679,7 @@ namespace JaltaFen
                 else
                 {
                     Players[FluidSim2.GetIndexOfLocalPlayer()].UpdateGameCamera();
-                    GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FullScreen, false);
+                    GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, false);
 
                     for (int i = 0; i < 3; i++)
                     {
@@ -1923,7 +1923,7 @@ namespace JaltaFen
                 Players[FluidSim2.GetIndexOfLocalPlayer()].UpdateGameCamera();
             }
 
-            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FullScreen, true);
+            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, true);
 
             GameFrame.graphics.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
             GameFrame.graphics.GraphicsDevice.BlendState = BlendState.AlphaBlend;
@@ -1947,11 +1947,11 @@ namespace JaltaFen
                     Players[i].UpdateGameCamera();
                     if (i == 0)
                     {
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Left, true);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Left, true);
                     }
                     else
                     {
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Right, true);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Right, true);
                     }
 
                     // Update the projected screen positions:
@@ -1971,11 +1971,11 @@ namespace JaltaFen
                     Players[i].UpdateGameCamera();
                     if (i == 0)
                     {
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Left, false);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Left, false);
                     }
                     else
                     {
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Right, false);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Right, false);
                     }
                     DoShadowMapRender(GameFrame.GameRenderer.LightDir3, i);
                 }
@@ -1993,12 +1993,12 @@ namespace JaltaFen
                         // The main light pass samples whichever occlusion target matches the view
                         // being drawn.
                         ShadowOcclusion = ShadowOcclusion21;
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Left, true);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Left, true);
                     }
                     else
                     {
                         ShadowOcclusion = ShadowOcclusion22;
-                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.SplitScreen_Right, true);
+                        GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Right, true);
                     }
 
                     // Update the projected screen positions:
@@ -2020,7 +2020,7 @@ namespace JaltaFen
                 if (Players.Count > IndexOfLocalPlayer)
                 {
                     Players[IndexOfLocalPlayer].UpdateGameCamera();
-                    GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FullScreen, true);
+                    GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, true);
                     Players[IndexOfLocalPlayer].ProjScreenPos = GameFrame.graphics.GraphicsDevice.Viewport.Project(
                                 new Vector3(Players[IndexOfLocalPlayer].RenderPos, 0),
                                 GameFrame.GameRenderer.projection,
@@ -2030,7 +2030,7 @@ namespace JaltaFen
                     ShadowOcclusion = ShadowOcclusionFS;
                     CallRenders(IndexOfLocalPlayer, eRenderPass.eDepth);
 
-                    if (GameFrame.GameCamera.mMode != Camera.CameraMode.textDisp)
+                    if (GameFrame.GameCamera.mMode != Camera.CameraMode.LevelEditing)
                     {
                         // Cast the shadows onto the screen.
                         PrepareShadowMapRender();
@@ -2053,7 +2053,7 @@ namespace JaltaFen
                 CallRenders(IndexOfLocalPlayer, eRenderPass.eMainLight);
             }
 
-            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FullScreen, true);
+            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, true);
 
             // The edge-detect outline pass runs only when UseJSROutline is false. It redirects the
             // final output to PostToonLines.
@@ -2117,7 +2117,7 @@ namespace JaltaFen
         public void RenderFullScreenItems()
         {
             // Level editor (cam mode and cam mode only).
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.textDisp)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.LevelEditing)
             {
                 LevelEd.Render();
             }
@@ -2205,7 +2205,7 @@ namespace JaltaFen
                     _player.UpdateRenderStructs();
                     _player.UpdateCamera();
                 }
-                if (GameFrame.GameCamera.mMode == Camera.CameraMode.textDisp && Active)
+                if (GameFrame.GameCamera.mMode == Camera.CameraMode.LevelEditing && Active)
                 {
                     LevelEd.UpdateCamera();
                 }
@@ -2801,14 +2801,14 @@ namespace JaltaFen
                             // Start is edge-triggered, meaning down now and up last frame, and is
                             // ignored from humans who have finished.
                             if (_player.PadIndex >= 0 && _player.PlayerRaceState != eGameState.PostGame &&
-                                    (_player.Controller.PadState.ButState & (int)TriggerButs.Start) > 0 &&
-                                    (_player.Controller.LastPadState.ButState & (int)TriggerButs.Start) == 0)
+                                    (_player.Controller.PadState.ButState & (int)Input.GameButs.ButMenu) > 0 &&
+                                    (_player.Controller.LastPadState.ButState & (int)Input.GameButs.ButMenu) == 0)
                             {
                                 // In a special camera mode, Start first returns to the normal
                                 // camera and opens the menu. Network games never pause.
-                                if (GameFrame.GameCamera.mMode != Camera.CameraMode.none)
+                                if (GameFrame.GameCamera.mMode != Camera.CameraMode.Normal)
                                 {
-                                    GameFrame.GameCamera.mMode = Camera.CameraMode.none;
+                                    GameFrame.GameCamera.mMode = Camera.CameraMode.Normal;
                                     StopRumble();
 
                                     Game.MenuMan.CurrentScreen.IsHidden = false;
@@ -3559,7 +3559,7 @@ namespace JaltaFen
             SecondLoadingThread.Name = "SecondLoadingThread";
             Game.MenuMan.LoadFrame = 0;
             Game.MenuMan.MenuScreenTransitionFrac = -0.01f;
-            GameFrame.GameCamera.mMode = Camera.CameraMode.none;
+            GameFrame.GameCamera.mMode = Camera.CameraMode.Normal;
             GameFrame.GameCamera.mPos = Game.MenuMan.FE_CamPos;
             GameFrame.GameCamera.mPos.X -= 50;
             GameFrame.GameCamera.mTarget = Game.MenuMan.FE_CamTarget;

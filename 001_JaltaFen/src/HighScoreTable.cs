@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Input;
 using System.IO;
 using GameFramework;
 using Microsoft.Xna.Framework.Storage;
-using GarteTor;
 
 
 namespace JaltaFen

@@ -1306,7 +1306,7 @@ namespace JaltaFen
 
         public void Update()
         {
-            if(GameFramework.GameFrame.GameCamera.mMode != GameFramework.Camera.CameraMode.eLevelEditor)
+            if(GameFramework.GameFrame.GameCamera.mMode != GameFramework.Camera.CameraMode.LevelEditing)
             {
                 return;
             }

@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using FarseerPhysics.Dynamics;
-using GameMath;
 using GameFramework;
 
 namespace JaltaFen

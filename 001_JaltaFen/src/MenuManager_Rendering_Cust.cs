@@ -593,10 +593,10 @@ namespace JaltaFen
             Effect Eff;
             Eff = GameFrame.GameRenderer.Basic;
 
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.CM_FIXED)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.Normal)
                 SetCameraPos();
 
-            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FULL_VIEW, true);
+            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, true);
 
             Ship CurShip = Game.GameMan.PlayerShips[0];
             int Colour = 0;
@@ -714,10 +714,10 @@ namespace JaltaFen
 
             GameFrame.graphics.GraphicsDevice.DepthStencilState = DepthStencilState.Default;
 
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.CM_FIXED)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.Normal)
                 SetCameraPos();
 
-            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.FULL_VIEW, true);
+            GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, true);
 
             Game.GameMan.ShadowOcclusion = Game.GameMan.ShadowOcclusionFS;
             Game.GameMan.CallRenders(0, GameManager.eRenderPass.eDepth);

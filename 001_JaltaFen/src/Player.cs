@@ -852,7 +852,7 @@ namespace JaltaFen
         /// </summary>
         public void UpdateGameCamera()
         {
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.eFixed)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.Normal)
             {
                 if (Game.GameMan.GameState == GameManager.eGameState.WaitingForStart)
                 {
@@ -931,7 +931,7 @@ namespace JaltaFen
         /// </summary>
         public void UpdateCamera()
         {
-            if (CameraType == eCameraType.FirstPerson)
+            if (CameraType == eCameraType.TopDown)
             {
                 // The up vector turns with the level's world rotation, so the track keeps the same
                 // screen orientation.
@@ -1252,7 +1252,7 @@ namespace JaltaFen
                     // Circuit races wrap the checkpoint index and count a lap at checkpoint 0.
                     // Sprint races end at the last checkpoint.
                     CurCheckPoint++;
-                    if (Game.GameMan.GameType == GameManager.eGameType.eCircuit)
+                    if (Game.GameMan.GameType == GameManager.eGameType.eLaps)
                     {
                         if (CurCheckPoint >= Game.GameMan.CurLevelInfo.Checkpoints.Count)
                         {
@@ -2096,7 +2096,7 @@ namespace JaltaFen
 
             // Debug view: the ship only animates its engine, and the listener follows the free
             // camera.
-            if (GameFrame.GameCamera.mMode == Camera.CameraMode.eFreeDebugView)
+            if (GameFrame.GameCamera.mMode == Camera.CameraMode.Free)
             {
                 if (Game.GameMan.DebugViewEnabled)
                     RenderPos = PhysBody.Position;
@@ -2134,7 +2134,7 @@ namespace JaltaFen
                 {
                     //Skip count down on start
                     if (Game.GameMan.WaitTime > WaitTimeFinalCutTime)
-                     if ((Controller.PadState.ButState & (int)GamePadButtons.A) > 0 && (Controller.LastPadState.ButState & (int)GamePadButtons.A) == 0)
+                     if ((Controller.PadState.ButState & (int)Input.GameButs.ButA) > 0 && (Controller.LastPadState.ButState & (int)Input.GameButs.ButA) == 0)
                        {
                             if (!Game.GameMan.NetworkGame)
                                 Game.GameMan.SkipCountDown();
@@ -2143,8 +2143,8 @@ namespace JaltaFen
                     if (Game.GameMan.AllHumanPlayersFinished())//go back to menu
                     {
               // After all humans have finished, a fresh A or B press goes to the results screen.
-              if (Game.MenuMan.CurrentScreen.IsHidden && (((Controller.PadState.ButState & (int)GamePadButtons.A) > 0 && (Controller.LastPadState.ButState & (int)GamePadButtons.A) == 0) 
-                  || ( (Controller.PadState.ButState & (int)GamePadButtons.B) > 0 && (Controller.LastPadState.ButState & (int)GamePadButtons.B) == 0)))
+              if (Game.MenuMan.CurrentScreen.IsHidden && (((Controller.PadState.ButState & (int)Input.GameButs.ButA) > 0 && (Controller.LastPadState.ButState & (int)Input.GameButs.ButA) == 0) 
+                  || ( (Controller.PadState.ButState & (int)Input.GameButs.ButB) > 0 && (Controller.LastPadState.ButState & (int)Input.GameButs.ButB) == 0)))
               {//B or A, Xbox or PS3
                   if (Game.GameMan.NetworkGame)
                   {

@@ -11,7 +11,10 @@ namespace GameFramework
         {
             Normal,
             Free,
-            LevelEditing
+            LevelEditing,
+            // Read by the game, set by nothing yet.
+            CM_Satelite,
+            CAMERA_RACE_BOOST
         }
         public Vector3 mTarget = new Vector3();
         public Vector3 Vel = new Vector3();

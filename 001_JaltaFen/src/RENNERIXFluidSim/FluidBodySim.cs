@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using GameFramework;
-using GameFramework.Particles;
 using System.IO;
-using LevelEditor;
+using static JaltaFen.LevelEditor;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
@@ -215,7 +214,7 @@ namespace JaltaFen.RENNERIXFluidSim
 
         public void RenderTracerParticles()
         {
-            if (!Game.GameMan.Paused || GameFramework.GameFrame.GameCamera.mMode == Camera.CameraMode.eCamFree)
+            if (!Game.GameMan.Paused || GameFramework.GameFrame.GameCamera.mMode == Camera.CameraMode.Free)
             {
                 // OddFrame swaps which of the two position-target sets is read and which is
                 // written, so the update pass never samples the target it is drawing into.
@@ -348,7 +347,7 @@ namespace JaltaFen.RENNERIXFluidSim
                 boundsXYZ.X = Game.GameMan.WorldDims.X * 0.5f;
             }
             Xna.Vector3 tt = Game.GameMan.Players[PlayerIndex].Cam.mTarget;
-            if (GameFramework.GameFrame.GameCamera.mMode == Camera.CameraMode.eCamFree)
+            if (GameFramework.GameFrame.GameCamera.mMode == Camera.CameraMode.Free)
             {
                 // Advance
                 tt = GameFramework.GameFrame.GameCamera.mFreePos + 200.0f * GameFramework.GameFrame.GameCamera.mFreeDir;
@@ -504,6 +503,7 @@ namespace JaltaFen.RENNERIXFluidSim
         void VortonUpdate()
         {
             VortonThreadStart.WaitOne();
+            if (VortonThreadExit.WaitOne(0)) return;
             // This flag stops the main thread from changing the active and free lists while the
             // step runs.
             VortonThreadRunning = true;
@@ -543,9 +543,9 @@ namespace JaltaFen.RENNERIXFluidSim
         void StartVortonThread()
         {
             // Pins the vorton worker to hardware thread 3, where affinity is supported; the loop
-            // never returns.
+            // runs until VortonThreadExit is set.
             Thread.CurrentThread.SetProcessorAffinity(3);
-            while (true)
+            while (!VortonThreadExit.WaitOne(0))
             {
                 VortonUpdate();
             }
@@ -588,7 +588,7 @@ namespace JaltaFen.RENNERIXFluidSim
             // Render Trees
             Microsoft.Xna.Framework.Graphics.Model Tree = Game.GameMan.ObjectManager.GetPlaceableModel(105);
             Microsoft.Xna.Framework.Graphics.Effect FX = Game.GameMan.WireframeDist;
-            if (Pass == GameManager.eRenderPass.eWriteDepth)
+            if (Pass == GameManager.eRenderPass.eDepth)
             {
                 FX.CurrentTechnique = FX.Techniques["DepthWriteTechniqueInstanced"];
                 FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -674,7 +674,7 @@ namespace JaltaFen.RENNERIXFluidSim
             }
 
             // Later object renders share this effect and expect the non-instanced technique.
-            if (Pass == GameManager.eRenderPass.eWriteDepth)
+            if (Pass == GameManager.eRenderPass.eDepth)
             {
                 FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
             }
@@ -738,7 +738,7 @@ namespace JaltaFen.RENNERIXFluidSim
             {
                 return;
             }
-            if (Pass == GameManager.eRenderPass.eWriteDepth)
+            if (Pass == GameManager.eRenderPass.eDepth)
             {
                 FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
                 FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -850,7 +850,7 @@ namespace JaltaFen.RENNERIXFluidSim
                 FX.Parameters["xLightDirection"].SetValue(GameFramework.GameFrame.GameRenderer.LightDir3);
                 FX.Parameters["xAmbient"].SetValue(GameFramework.GameFrame.GameRenderer.AmbientColVal);
             }
-            else if (Pass == GameManager.eRenderPass.eWriteDepth)
+            else if (Pass == GameManager.eRenderPass.eDepth)
             {
                 FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
                 FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -954,7 +954,7 @@ namespace JaltaFen.RENNERIXFluidSim
         public void RenderBarriers(int PlayerIndex, GameManager.eRenderPass Pass)
         {
             Microsoft.Xna.Framework.Graphics.Effect FX = Game.GameMan.WireframeDist;
-            if (Pass == GameManager.eRenderPass.eWriteDepth)
+            if (Pass == GameManager.eRenderPass.eDepth)
             {
                 FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
                 FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -1015,7 +1015,7 @@ namespace JaltaFen.RENNERIXFluidSim
             if (RenderBridgesInstanced)
             {
                 Microsoft.Xna.Framework.Graphics.Effect FX = Game.GameMan.WireframeDist;
-                if (Pass == GameManager.eRenderPass.eWriteDepth)
+                if (Pass == GameManager.eRenderPass.eDepth)
                 {
                     FX.CurrentTechnique = FX.Techniques["DepthWriteTechniqueMatrixInstanced"];
                     FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -1097,7 +1097,7 @@ namespace JaltaFen.RENNERIXFluidSim
                     }
                 }
 
-                if (Pass == GameManager.eRenderPass.eWriteDepth)
+                if (Pass == GameManager.eRenderPass.eDepth)
                 {
                     FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
                 }
@@ -1120,7 +1120,7 @@ namespace JaltaFen.RENNERIXFluidSim
             else
             {
                 Microsoft.Xna.Framework.Graphics.Effect FX = Game.GameMan.WireframeDist;
-                if (Pass == GameManager.eRenderPass.eWriteDepth)
+                if (Pass == GameManager.eRenderPass.eDepth)
                 {
                     FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
                     FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -1240,7 +1240,7 @@ namespace JaltaFen.RENNERIXFluidSim
         {
             Microsoft.Xna.Framework.Graphics.Effect FX = Game.GameMan.WireframeDist;
             GameFramework.GameFrame.graphics.GraphicsDevice.BlendState = BlendState.AlphaBlend;
-            if (Pass == GameManager.eRenderPass.eWriteDepth)
+            if (Pass == GameManager.eRenderPass.eDepth)
             {
                 FX.CurrentTechnique = FX.Techniques["DepthWriteTechnique"];
                 FX.Parameters["xView"].SetValue(GameFramework.GameFrame.GameRenderer.view);
@@ -1301,7 +1301,7 @@ namespace JaltaFen.RENNERIXFluidSim
                         {// First Checkpoint
                             // On the final lap of a race the first checkpoint is the finish line,
                             // so its third screen shows the green texture.
-                            if (Game.GameMan.GameType == GameManager.eGameType.eRace &&
+                            if (Game.GameMan.GameType == GameManager.eGameType.eLaps &&
                                 Game.GameMan.Players[PlayerIndex].LapNumber == Game.GameMan.CurLevelInfo.NumLaps)
                             {
                                 FinalToUse = Game.GameMan.GreenCheck;
