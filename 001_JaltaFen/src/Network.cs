@@ -160,7 +160,7 @@ namespace JaltaFen
 
                 if (newerVersion)
                 {
-                    Game.MenuMan.mDialogActive = FrameworkMenuManager.Dialog.ContinueOnly;
+                    Game.MenuMan.mDialogActive = FrameworkMenuManager.Dialog.eActive;
                     Game.MenuMan.mHideDialog = false;
                     Game.MenuMan.mDialogText.Clear();
                     Game.MenuMan.mDialogContinueString = " Continue";

@@ -59,7 +59,7 @@ namespace JaltaFen
                     indices[iinds++] = OxP1;
                 }
             }
-            IndexBuffer = new IndexBuffer(GameFrame.graphics.GraphicsDevice, typeof(ushort), indices.Length, BufferUsage.WriteOnly);
+            IndexBuffer = new IndexBuffer(GameFrame.graphics.GraphicsDevice, IndexElementSize.SixteenBits, indices.Length, BufferUsage.WriteOnly);
             IndexBuffer.SetData(indices);
             // The indices now live in the GPU buffer, so the CPU copy is dropped; calling Init
             // again rebuilds it.
@@ -99,7 +99,7 @@ namespace JaltaFen
         public void Render()
         {
             // Drawn only in game camera mode or in the Skies state; other cameras skip the sky.
-            if (GameFrame.GameCamera.mMode != GameFramework.Camera.CameraMode.Game && Game.GameMan.GameState != Game.GameMan.GameStates.Skies)
+            if (GameFrame.GameCamera.mMode != GameFramework.Camera.CameraMode.Normal && Game.GameMan.GameState != GameManager.eGameState.WaitingForStart)
                 return;
 
 
