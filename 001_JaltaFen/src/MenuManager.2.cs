@@ -7,12 +7,10 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Audio;
 using GameFramework;
-using GameFramework.ScoreSubmitters;
 using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.GamerServices;
 using FarseerPhysics.Factories;
 using System.Threading;
-using Farseer.Xna.Framework;
 
 namespace JaltaFen
 {
@@ -116,7 +114,7 @@ namespace JaltaFen
 
         public void ShowInviteFailedSignIn()
         {
-            mDialogActive = Dialog.INFO;
+            mDialogActive = Dialog.eActive;
             mHideDialog = false;
             mDialogContinueString = " Continue";
             mDialogText.Clear();
@@ -157,7 +155,7 @@ namespace JaltaFen
 
         public void ShowBuyNeeded()
         {
-            mDialogActive = Dialog.INFO;
+            mDialogActive = Dialog.eActive;
             mHideDialog = false;
             mDialogText.Clear();
             mDialogContinueString = " Visit Marketplace";
@@ -180,7 +178,7 @@ namespace JaltaFen
             // one; pad 1 maps to PlayerIndex.One (0).
             if (ThisPadIsGuest((PlayerIndex)(Game.MenuMan.mLastMenuController - 1)))
             {
-                mDialogActive = Dialog.INFO;
+                mDialogActive = Dialog.eActive;
                 mHideDialog = false;
                 mDialogContinueString = " Continue";
                 mDialogText.Clear();
@@ -192,7 +190,7 @@ namespace JaltaFen
             }
             if (!ThisPadSignedIn((PlayerIndex)(mLastMenuController - 1)))
             {
-                mDialogActive = Dialog.INFO;
+                mDialogActive = Dialog.eActive;
                 mHideDialog = false;
                 mDialogContinueString = " Sign In Dialog";
                 mDialogText.Clear();
@@ -207,7 +205,7 @@ namespace JaltaFen
             // problem rather than no profile at all; the dialog text differs for that reason.
             if (!ThisPadValidProfileSignedIn(Game.GameMan.GameNet.IsSystemLink, (PlayerIndex)(Game.MenuMan.mLastMenuController - 1)))
             {
-                mDialogActive = Dialog.INFO;
+                mDialogActive = Dialog.eActive;
                 mHideDialog = false;
                 mDialogContinueString = " Sign In Dialog";
                 mDialogText.Clear();
@@ -269,7 +267,7 @@ namespace JaltaFen
 
             if (ThisPadIsGuest((PlayerIndex)(Game.MenuMan.mLastMenuController - 1)))
             {
-                mDialogActive = Dialog.INFO;
+                mDialogActive = Dialog.eActive;
                 mHideDialog = false;
                 mDialogContinueString = " Continue";
                 mDialogText.Clear();
@@ -282,7 +280,7 @@ namespace JaltaFen
             }
             if (!ThisPadSignedIn((PlayerIndex)(mLastMenuController - 1)))
             {
-                mDialogActive = Dialog.INFO;
+                mDialogActive = Dialog.eActive;
                 mHideDialog = false;
                 mDialogContinueString = " Sign In Dialog";
                 mDialogText.Clear();
@@ -295,7 +293,7 @@ namespace JaltaFen
             }
             if (!ThisPadValidProfileSignedIn(Game.GameMan.GameNet.IsSystemLink, (PlayerIndex)(Game.MenuMan.mLastMenuController - 1)))
             {
-                mDialogActive = Dialog.INFO;
+                mDialogActive = Dialog.eActive;
                 mHideDialog = false;
                 mDialogContinueString = " Sign In Dialog";
                 mDialogText.Clear();
@@ -384,7 +382,7 @@ namespace JaltaFen
                 }
                 else
                 {
-                    mDialogActive = Dialog.INFO;
+                    mDialogActive = Dialog.eActive;
                     mHideDialog = false;
                     mDialogText.Clear();
                     mDialogContinueString = " Show Sign In Dialog ";
@@ -536,7 +534,7 @@ namespace JaltaFen
                 Game.GameMan.MusicCue.Play();
             }
 
-            if (mDialogActive == Dialog.INFO)
+            if (mDialogActive == Dialog.eActive)
             {
                 if (SmallMenuScreenTransitionFrac < 1.0f)
                 {

@@ -4,7 +4,6 @@ using System.Linq;
 using GameFramework;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using VortonTest;
 
 namespace JaltaFen
 {

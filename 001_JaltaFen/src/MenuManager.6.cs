@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using GameFramework;
-using Storage;
 using Microsoft.Xna.Framework.Storage;
 
 
@@ -26,6 +25,7 @@ namespace JaltaFen
         {
             base.Init();
 
+            Input = new MenuInput();
 
             // Five player slots, indices 0 to 4. Each slot stores its own index so code handed a
             // single PlayerStruct can tell which slot it came from.

@@ -594,11 +594,11 @@ namespace JaltaFen
         {
             switch (Game.GameMan.GameType)
             {
-                case GameTypeEnum.Solo:
+                case GameManager.eGameType.eLaps:
                     {
                         return true;
                     }
-                case GameTypeEnum.Story:
+                case GameManager.eGameType.eSprint:
                     {
                         return true;
                     }

@@ -295,7 +295,7 @@ namespace JaltaFen
 					{
 						// A or Enter confirms and runs the follow-up; B, Escape and Back cancel by
 						// clearing PostDialogUpdateFunction.
-						mDialogActive = Dialog.None;
+						mDialogActive = Dialog.eInActive;
 						ProgressFromDialog();
 						ArmSoundCue = GameManager.GameSoundBank.GetCue("FEArmTrans2");
 						ArmSoundCue.Play();
@@ -303,7 +303,7 @@ namespace JaltaFen
 					if (GameFrame.CurrentPadState[i].Buttons.B == ButtonState.Pressed &&
 						GameFrame.LastPadState[i].Buttons.B != ButtonState.Pressed)
 					{
-						mDialogActive = Dialog.None;
+						mDialogActive = Dialog.eInActive;
 						PostDialogUpdateFunction = null;
 						ArmSoundCue = GameManager.GameSoundBank.GetCue("FEArmTrans2");
 						ArmSoundCue.Play();
@@ -312,7 +312,7 @@ namespace JaltaFen
 
 				if (GameFrame.CurrentKeyboardState.IsKeyDown(Keys.Enter) && !GameFrame.LastKeyboardState.IsKeyDown(Keys.Enter))
 				{
-					mDialogActive = Dialog.None;
+					mDialogActive = Dialog.eInActive;
 					ProgressFromDialog();
 					ArmSoundCue = GameManager.GameSoundBank.GetCue("FEArmTrans2");
 					ArmSoundCue.Play();
@@ -321,7 +321,7 @@ namespace JaltaFen
 				{
 					// In an input dialog Back deletes the last character instead of cancelling; on
 					// an empty string it does nothing.
-					if (mDialogActive == Dialog.Input)
+					if (mDialogActive == Dialog.eActiveWithStringInput)
 					{
 						if (mDialogString.Length > 0)
 						{
@@ -330,7 +330,7 @@ namespace JaltaFen
 					}
 					else
 					{
-						mDialogActive = Dialog.None;
+						mDialogActive = Dialog.eInActive;
 						PostDialogUpdateFunction = null;
 						ArmSoundCue = GameManager.GameSoundBank.GetCue("FEArmTrans2");
 						ArmSoundCue.Play();
@@ -338,7 +338,7 @@ namespace JaltaFen
 				}
 				if (GameFrame.CurrentKeyboardState.IsKeyDown(Keys.Escape) && !GameFrame.LastKeyboardState.IsKeyDown(Keys.Escape))
 				{
-					mDialogActive = Dialog.None;
+					mDialogActive = Dialog.eInActive;
 					PostDialogUpdateFunction = null;
 					ArmSoundCue = GameManager.GameSoundBank.GetCue("FEArmTrans2");
 					ArmSoundCue.Play();
@@ -356,7 +356,7 @@ namespace JaltaFen
 			GameFrame.graphics.GraphicsDevice.SetRenderTarget(SmallScreenRenderTarget);
 			GameFrame.graphics.GraphicsDevice.Clear(new Color(0f, 0f, 0f, 0f));
 			DrawSmallGreenScreen();
-			if (mDialogActive == Dialog.Info)
+			if (mDialogActive == Dialog.eActive)
 			{
 				RenderSmallScreenDialog();
 			}
@@ -382,7 +382,7 @@ namespace JaltaFen
 			Vector2 Origin = new Vector2(0, 0);
 
 			Game.MenuMan.FontSpriteBatch.Begin();
-			if (Game.MenuMan.GameStartCountUpCounter > 0 && mDialogActive != Dialog.Info)
+			if (Game.MenuMan.GameStartCountUpCounter > 0 && mDialogActive != Dialog.eActive)
 			{
 				////////each player draw
 				float LC = GameStartCountLength - Game.MenuMan.GameStartCountUpCounter;
