@@ -60,7 +60,7 @@ namespace JaltaFen
         /// </summary>
         public void SetBaseOrientation()
         {
-            baseOrientation = this.worldMatrix;
+            baseOrientation = this.WorldMatrix;
             baseOrientation.Translation = Vector3.Zero;
           
             XRotation = this.xRotation;

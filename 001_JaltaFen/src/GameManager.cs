@@ -899,8 +899,8 @@ namespace JaltaFen
             // Audio.
             audioEngine = new AudioEngine("AudioProj.xgs");
             GameWaveBank = new WaveBank(audioEngine, "Wave Bank.xwb");
-            // The music bank is opened in streaming form, with offset 0 and a 128 packet size.
-            MusicWaveBank = new WaveBank(audioEngine, "MusicBank.xwb", 0, 128);
+            // The music bank is loaded into memory: MonoGame DesktopGL cannot stream wave banks.
+            MusicWaveBank = new WaveBank(audioEngine, "MusicBank.xwb");
             GameSoundBank = new SoundBank(audioEngine, "Sound Bank.xsb");
             MusicSoundBank = new SoundBank(audioEngine, "MusicBank.xsb");
 
