@@ -177,6 +177,16 @@ namespace GameFramework
             //update the keyboard menu
             if(PadIndex == 0)
             {
+                // select: Enter is the keyboard's A
+                if( GameFrame.CurrentKeyboardState.IsKeyDown(Keys.Enter) && GameFrame.LastKeyboardState.IsKeyUp(Keys.Enter) )
+                {
+                    GameFrame.BaseGame().FrameworkMenuMan.mLastMenuController = 0;
+                    foreach( MenuItem Item in this.Items )
+                    {
+                        if( Item.IsSelected && Item.SelectedFunction != null )
+                            Item.SelectedFunction(PadIndex);
+                    }
+                }
                 // back
                 if( (GameFrame.CurrentKeyboardState.IsKeyDown(Keys.Back) && GameFrame.LastKeyboardState.IsKeyUp(Keys.Back)) ||
                     (GameFrame.CurrentKeyboardState.IsKeyDown(Keys.Escape) && GameFrame.LastKeyboardState.IsKeyUp(Keys.Escape)) )

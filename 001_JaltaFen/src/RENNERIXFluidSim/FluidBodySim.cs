@@ -2191,10 +2191,10 @@ namespace JaltaFen.RENNERIXFluidSim
         {
             string FN = Game.GameMan.CurRaceInfo.LevelName();
             FN = FN.Remove(FN.Length - 4, 4);
-            int place = FN.LastIndexOf('\\');
-            FN = FN.Remove(0, place);
+            int place = FN.LastIndexOf('/');
+            FN = "/" + FN.Remove(0, place + 1);
 
-            string FName = "Gfx" + "\\" + "LevelsExtra" + FN + "Buildings" + ".xnb";
+            string FName = "Gfx" + "/" + "LevelsExtra" + FN + "Buildings" + ".xnb";
 
             if (File.Exists(FName))
             {
@@ -2371,10 +2371,10 @@ namespace JaltaFen.RENNERIXFluidSim
             GameManager.audioEngine.Update();
             string FN = Game.GameMan.CurRaceInfo.LevelName();
             FN = FN.Remove(FN.Length - 4, 4);
-            int place = FN.LastIndexOf('\\');
-            FN = FN.Remove(0, place);
+            int place = FN.LastIndexOf('/');
+            FN = "/" + FN.Remove(0, place + 1);
 
-            string FName = "Gfx" + "\\" + "LevelsExtra" + FN + "Buildings" + ".xnb";
+            string FName = "Gfx" + "/" + "LevelsExtra" + FN + "Buildings" + ".xnb";
 
             BuildingTex = null;
             if (File.Exists(FName))
