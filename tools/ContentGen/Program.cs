@@ -1,7 +1,8 @@
 // Writes blank placeholder content that MonoGame 3.8.3 (DesktopGL) loads, from plain asset lists.
 // Usage: ContentGen <output folder> <list file>...
 // Each list line is "<Type> <asset name> [arguments]"; blank lines and lines starting with '#' are
-// skipped. The type picks the writer below.
+// skipped; a line ending in '\' continues on the next. The type picks the writer below
+// (TextureWriter.cs, ModelWriter.cs, EffectWriter.cs say what arguments each takes).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,13 @@ namespace ContentGen
     {
         static readonly Dictionary<string, AssetWriter> Writers = new Dictionary<string, AssetWriter>
         {
+            { "Texture2D", TextureWriter.Write },
+            { "Model", ModelWriter.Write },
+            { "Effect", EffectWriter.Write },
+            { "XactSettings", Xact.WriteSettings },
+            { "XactWaveBank", Xact.WriteWaveBank },
+            { "XactSoundBank", Xact.WriteSoundBank },
+            { "XactCue", Xact.WriteCue },
         };
 
         static int Main(string[] argv)
@@ -27,10 +35,18 @@ namespace ContentGen
             for (int i = 1; i < argv.Length; i++)
             {
                 int lineNo = 0;
+                string pending = "";
                 foreach (string raw in File.ReadAllLines(argv[i]))
                 {
                     lineNo++;
-                    string line = raw.Trim();
+                    // A line ending in '\' continues on the next one.
+                    string line = pending + raw.Trim();
+                    if (line.EndsWith("\\"))
+                    {
+                        pending = line.Substring(0, line.Length - 1) + " ";
+                        continue;
+                    }
+                    pending = "";
                     if (line.Length == 0 || line.StartsWith("#"))
                     {
                         continue;
