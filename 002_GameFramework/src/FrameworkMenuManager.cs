@@ -91,8 +91,9 @@ namespace GameFramework
 			int MenuWidth = (int)GetScaledRenderWidth();
 			int MenuHeight = (int)GetScaledRenderHeight();
 			
-			// Uses the scaled size, which is 1280x720 here, with 8x multisampling.
-			MenuRenderTarget2 = new RenderTarget2D(GameFrame.graphics.GraphicsDevice, MenuWidth, MenuHeight, false, GameFrame.graphics.GraphicsDevice.PresentationParameters.BackBufferFormat, DepthFormat.Depth24Stencil8, 8, RenderTargetUsage.DiscardContents);
+			// Uses the scaled size, which is 1280x720 here, without multisampling: a multisampled
+			// target with a depth buffer is never resolved under Mesa's software OpenGL.
+			MenuRenderTarget2 = new RenderTarget2D(GameFrame.graphics.GraphicsDevice, MenuWidth, MenuHeight, false, GameFrame.graphics.GraphicsDevice.PresentationParameters.BackBufferFormat, DepthFormat.Depth24Stencil8, 0, RenderTargetUsage.DiscardContents);
 			FinalRenderTarget = MenuRenderTarget2;
 		}
 
