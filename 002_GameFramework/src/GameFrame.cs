@@ -224,8 +224,13 @@ namespace GameFramework
             base.Update(gameTime);
             // The keyboard is read on the game thread after the tick, so update code sees last
             // frame's keyboard state.
-            LastKeyboardState = CurrentKeyboardState;
-            CurrentKeyboardState = Keyboard.GetState();
+            // Threaded, it is read once per tick in EndDraw instead, so no key edge is lost when
+            // several Updates run between two ticks (slow frames).
+            if (RunThreaded == false)
+            {
+                LastKeyboardState = CurrentKeyboardState;
+                CurrentKeyboardState = Keyboard.GetState();
+            }
         }
         /// <summary>
         /// Handshake: wait for the running tick to end, copy its results into render structs while
@@ -239,7 +244,8 @@ namespace GameFramework
             if (this.RunThreaded == true)
             {
                 UpdateThreadEnd.WaitOne();
-                
+                LastKeyboardState = CurrentKeyboardState;
+                CurrentKeyboardState = Keyboard.GetState();
                 BaseGame().FrameworkGameMan.UpdateRenderStructs();
                 UpdateThreadStart.Set();                
             }
