@@ -1746,8 +1746,9 @@ namespace JaltaFen.RENNERIXFluidSim
 
             // HdrBlendable allows signed float blending of overlapping vortons; PreserveContents
             // keeps the data for GetData read-back after the target changes.
-            VelRenderTarg = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, (int)VelRenderTargetWidth, (int)VelRenderTargetHeight, false, SurfaceFormat.HdrBlendable, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
-            VelRenderTargNegY = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, (int)VelRenderTargetWidth, (int)VelRenderTargetHeight, false, SurfaceFormat.HdrBlendable, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
+            // On the PC HdrBlendable is HalfVector4, the name MonoGame's GetData takes.
+            VelRenderTarg = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, (int)VelRenderTargetWidth, (int)VelRenderTargetHeight, false, SurfaceFormat.HalfVector4, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
+            VelRenderTargNegY = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, (int)VelRenderTargetWidth, (int)VelRenderTargetHeight, false, SurfaceFormat.HalfVector4, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
             LastKnownVel = new Vector2[(int)(VelRenderTargetWidth * VelRenderTargetHeight)];
 
             // This also builds buildings and instance buffers, so it must come after the per-chunk
