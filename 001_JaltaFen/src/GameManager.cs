@@ -2844,6 +2844,14 @@ namespace JaltaFen
                                     }
                                 }
                             }
+                            // Back on a pad opens the level editor on this race (offline); Start
+                            // returns to the normal camera above.
+                            else if (_player.PadIndex > 0 && !NetworkGame && GameFrame.GameCamera.mMode == Camera.CameraMode.Normal &&
+                                    (_player.Controller.PadState.ButState & (int)Input.GameButs.ButSel) > 0 &&
+                                    (_player.Controller.LastPadState.ButState & (int)Input.GameButs.ButSel) == 0)
+                            {
+                                GameFrame.GameCamera.mMode = Camera.CameraMode.LevelEditing;
+                            }
                         }
                     }
                 }

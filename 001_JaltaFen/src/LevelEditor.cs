@@ -148,6 +148,16 @@ namespace JaltaFen
 
         public void LoadContent()
         {
+            Pointer = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/FE/pointer");
+            PanelPointer = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/PanelPointer");
+            Glint = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/Glint");
+            GlintArrow = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/GlintArrow");
+            GlintSelected = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/GlintSelected");
+            GlintArrowSelected = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/GlintArrowSelected");
+            LE_Panel = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/LE_Panel");
+            CPEnd = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/CPEnd");
+            CPEndSelected = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/CPEndSelected");
+            CPArrow = GameFramework.GameFrame.content.Load<Texture2D>("Gfx/LevelEditor/CPArrow");
         }
 
         public PlaceableObjectDef GetPlaceableObject(int ID)
