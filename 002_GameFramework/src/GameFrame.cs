@@ -68,8 +68,8 @@ namespace GameFramework
             graphics = new GraphicsDeviceManager(this);
             content = new ContentManager(Services);
             graphics.PreferredDepthStencilFormat = DepthFormat.Depth24Stencil8;
-            // The scene is drawn into the multisampled MenuRenderTarget2 and only copied to the back
-            // buffer, which needs no multisampling (Mesa under Xvfb has no multisampled visual).
+            // The scene is drawn into MenuRenderTarget2 and only copied to the back buffer, which
+            // needs no multisampling (Mesa under Xvfb has no multisampled visual).
             graphics.PreferMultiSampling = false;
 
             // Height goes into SizeX and Width into SizeY. They are assigned crosswise below, so
