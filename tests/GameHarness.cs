@@ -34,11 +34,12 @@ namespace Tests
 
         /// <summary>
         /// Starts a game, runs script until it ends (or throws), and returns the harness with the
-        /// game disposed and the statics fresh again; files it saved stay under StorageRoot.
+        /// game disposed and the statics fresh again; files it saved stay under StorageRoot
+        /// (a fresh folder, or Root to start again on an earlier game's saves).
         /// </summary>
-        public static GameHarness Run(Func<GameHarness, IEnumerable<int>> script)
+        public static GameHarness Run(Func<GameHarness, IEnumerable<int>> script, string Root = null)
         {
-            string Root = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
+            Root = Root ?? Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XNA_STORAGE_ROOT", Root);
             Environment.CurrentDirectory = AppContext.BaseDirectory;
             ReadyMonoGame();
@@ -121,6 +122,24 @@ namespace Tests
                     Up(K);
                 }
                 Game.Exit();
+            }
+        }
+
+        /// <summary>
+        /// Runs Action while the game's update tick is idle (after one tick ends, before EndDraw
+        /// releases the next), so it may read and change what the tick uses. Call it from the script.
+        /// </summary>
+        public void BetweenTicks(Action Action)
+        {
+            GameFrame G = (GameFrame)Game;
+            G.UpdateThreadEnd.WaitOne();
+            try
+            {
+                Action();
+            }
+            finally
+            {
+                G.UpdateThreadEnd.Set();
             }
         }
 

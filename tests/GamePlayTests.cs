@@ -16,7 +16,7 @@ namespace Tests
     {
         static MenuManager Menu { get { return Game.MenuMan; } }
 
-        static bool MenuShown(GameFramework.MenuScreen Screen)
+        internal static bool MenuShown(GameFramework.MenuScreen Screen)
         {
             return Menu.CurrentScreen == Screen && Menu.MenuScreenTransitionFrac >= 1.0f;
         }
@@ -24,7 +24,7 @@ namespace Tests
         /// <summary>
         /// Title, Press Start (Enter signs the keyboard player in), main menu.
         /// </summary>
-        static IEnumerable<int> ToMainMenu(GameHarness H)
+        internal static IEnumerable<int> ToMainMenu(GameHarness H)
         {
             foreach (int f in H.Until(() => Menu.CurrentScreen != null, 300, "a menu screen")) yield return f;
             foreach (int f in H.PressUntil(Keys.Enter, () => MenuShown(Menu.GameChoiceScreen), "the main menu", 10, 40)) yield return f;
@@ -68,10 +68,9 @@ namespace Tests
 
         /// <summary>
         /// Single player, the first tier and its first race (laps), ship, colour; skips the
-        /// countdown, steers through every checkpoint of every lap, then goes on to the results and
-        /// back to the race list, handing over the race time and the personal record's time.
+        /// countdown.
         /// </summary>
-        static IEnumerable<int> Race(GameHarness H, Action<float, float> Finished)
+        internal static IEnumerable<int> StartRace(GameHarness H)
         {
             foreach (int f in ToMainMenu(H)) yield return f;
             foreach (int f in H.PressUntil(Keys.Enter, () => MenuShown(Menu.SPSelectionScreen), "the single player screen")) yield return f;
@@ -83,6 +82,16 @@ namespace Tests
 
             // Enter skips the countdown.
             foreach (int f in H.PressUntil(Keys.Enter, () => Game.GameMan.GameState == GameManager.eGameState.InProgress, "the start", 10, 60)) yield return f;
+        }
+
+        /// <summary>
+        /// Starts the race, steers through every checkpoint of every lap, then goes on to the
+        /// results and back to the race list, handing over the race time and the personal record's
+        /// time.
+        /// </summary>
+        static IEnumerable<int> Race(GameHarness H, Action<float, float> Finished)
+        {
+            foreach (int f in StartRace(H)) yield return f;
             Player P = Game.GameMan.Players[0];
             foreach (int f in H.Until(() => { Steer(H, P); return P.PlayerRaceState == GameManager.eGameState.PostGame; }, 3000, "the finish")) yield return f;
             foreach (Keys K in new[] { Keys.Up, Keys.Down, Keys.Left, Keys.Right, Keys.Space }) H.Hold(K, false);

@@ -138,7 +138,9 @@ namespace JaltaFen
 			}
 		}
 
-		public int SplitScreen_SecondControllerIndex = 0;
+		// -1 (no device) until a second split-screen player joins: 0 is the keyboard, and the
+		// menus that read both players would read it twice.
+		public int SplitScreen_SecondControllerIndex = -1;
 		public int ResultsStartIndex = 0;
 
 		#region GeneralMenuStuff
