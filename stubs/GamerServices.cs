@@ -1,8 +1,9 @@
 // Plain stand-in for Microsoft.Xna.Framework.GamerServices (XNA 4.0), the console's sign-in,
 // Guide and marketplace services, which MonoGame does not have and which are not rebuilt here.
-// ShowSignIn signs a local profile (not Live) in on each connected pad that has none; the Guide
-// never shows; the game always runs as an unpaid trial (only a test may set SimulateTrialMode),
-// and the marketplace never buys. Messages and invites go nowhere.
+// ShowSignIn signs a local profile (not Live) in on each connected pad that has none ("Player 1"
+// on the first pad; the setting XNA_GAMERTAG replaces "Player"); the Guide never shows; the game
+// always runs as an unpaid trial (only a test may set SimulateTrialMode), and the marketplace
+// never buys. Messages and invites go nowhere.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -51,7 +52,10 @@ namespace Microsoft.Xna.Framework.GamerServices
         internal SignedInGamer(PlayerIndex index)
         {
             PlayerIndex = index;
-            Gamertag = "Player " + ((int)index + 1);
+            // XNA_GAMERTAG names this machine's profiles (default "Player"), so that two games on
+            // one machine can show different gamertags: "<name> <pad number>".
+            string name = Environment.GetEnvironmentVariable("XNA_GAMERTAG");
+            Gamertag = (string.IsNullOrEmpty(name) ? "Player" : name) + " " + ((int)index + 1);
             // A local profile may play System Link and buy, but is not on Live.
             Privileges = new GamerPrivileges
             {

@@ -245,8 +245,10 @@ namespace Microsoft.Xna.Framework.Net
             if (sessionType == NetworkSessionType.Local) throw new ArgumentException("Local sessions cannot be found.", "sessionType");
             string address = SearchAddress;
             int first = FirstPort;
+            // Each probe blocks a thread of its own: on a busy machine, probes waiting on thread-pool
+            // threads starve the pool that completes their connections, and they time out.
             Task<AvailableNetworkSession>[] probes = Enumerable.Range(first, PortCount)
-                .Select(port => Task.Run(() => Probe(address, port))).ToArray();
+                .Select(port => Task.Factory.StartNew(() => Probe(address, port), TaskCreationOptions.LongRunning)).ToArray();
             List<AvailableNetworkSession> found = new List<AvailableNetworkSession>();
             foreach (Task<AvailableNetworkSession> probe in probes)
             {
@@ -379,7 +381,7 @@ namespace Microsoft.Xna.Framework.Net
         static IAsyncResult Begin<T>(Func<T> work, AsyncCallback callback, object asyncState)
         {
             Task<T> task = Task.Factory.StartNew(_ => work(), asyncState, CancellationToken.None,
-                TaskCreationOptions.DenyChildAttach, TaskScheduler.Default);
+                TaskCreationOptions.DenyChildAttach | TaskCreationOptions.LongRunning, TaskScheduler.Default);
             if (callback != null)
             {
                 task.ContinueWith(t =>

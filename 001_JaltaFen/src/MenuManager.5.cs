@@ -818,6 +818,12 @@ namespace JaltaFen
 
         public void JoiningServerUpdate(int PI)
         {
+            if (JoinResult != null && JoinResult.IsCompleted)
+            {
+                IAsyncResult ar = JoinResult;
+                JoinResult = null;
+                JoinSessionRequestCallback(ar);
+            }
         }
 
         public void JoiningServerRender()

@@ -19,7 +19,9 @@ namespace JaltaFen
         public void LobbyUpdate(int PI)
         {
             commonUpdate();
-            if (Game.GameMan.GameNet.NetSession != null)
+            // Not while fading out to the loading screen: a countdown still running there would
+            // start the game again and restart the fade.
+            if (Game.GameMan.GameNet.NetSession != null && ScreenToProgressTo != LoadingScreen)
             {
                 // The session is locked for the whole update, so network callbacks on other
                 // threads cannot change gamers or ready states while this frame reads and writes
@@ -219,8 +221,10 @@ namespace JaltaFen
             }
         }
 
+        IAsyncResult JoinResult;
+
         /// <summary>
-        /// Completion callback for BeginJoin. It may run off the menu thread. Any failure,
+        /// Completion of BeginJoin, run by JoiningServerUpdate on the update thread. Any failure,
         /// including in EndJoin, returns the player to the game choice screen with a message.
         /// </summary>
         void JoinSessionRequestCallback(IAsyncResult ar)
@@ -258,7 +262,7 @@ namespace JaltaFen
 
             try
             {
-                NetworkSession.BeginJoin(SeshToJoin, JoinSessionRequestCallback, null);
+                JoinResult = NetworkSession.BeginJoin(SeshToJoin, null, null);
                 // The list of found sessions is disposed once the join has begun, so it must not
                 // be indexed again after this point.
                 Game.GameMan.GameNet.AvailableSessions.Dispose();

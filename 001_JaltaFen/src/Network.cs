@@ -134,6 +134,13 @@ namespace JaltaFen
 
         public void UpdateServerSelectMenuItems()
         {
+            // The find ends here, on the update thread, not in a thread-pool callback.
+            if (FindResult != null && FindResult.IsCompleted)
+            {
+                IAsyncResult ar = FindResult;
+                FindResult = null;
+                EndServerFindCallback(ar);
+            }
             if ((AvailableSessions == null) || AvailableSessions.IsDisposed)
                 return;
 
@@ -224,10 +231,10 @@ namespace JaltaFen
 
             try
             {
-                SearchingForServers = true;
                 SignedInGamer gamer = CurrentSignedInGamerForMenuController();
                 if (gamer == null)
                     return false;
+                SearchingForServers = true;
 
                 var localGamers = new SignedInGamer[] { gamer };
 
@@ -241,11 +248,11 @@ namespace JaltaFen
                 // search for a system link server
                 if (IsSystemLink)
                 {
-                    NetworkSession.BeginFind(NetworkSessionType.SystemLink, localGamers, SearchProperties, EndServerFindCallback, null);
+                    FindResult = NetworkSession.BeginFind(NetworkSessionType.SystemLink, localGamers, SearchProperties, null, null);
                 }
                 else
                 {
-                    NetworkSession.BeginFind(NetworkSessionType.PlayerMatch, localGamers, SearchProperties, EndServerFindCallback, null);
+                    FindResult = NetworkSession.BeginFind(NetworkSessionType.PlayerMatch, localGamers, SearchProperties, null, null);
                 }
             }
             catch (NetworkException nne)
@@ -260,6 +267,7 @@ namespace JaltaFen
         }
 
         public bool SearchingForServers = false;
+        IAsyncResult FindResult;
 
         /// <summary>
         /// synch the local gamer index on all clients
