@@ -21,7 +21,7 @@ namespace Tests
         /// Taps Button on Pad (held for two frames) until Condition holds, at most Tries times,
         /// waiting up to Wait frames after each tap.
         /// </summary>
-        internal static IEnumerable<int> Tap(GameHarness H, VirtualPad Pad, VirtualPad.Button Button, Func<bool> Condition, string What, int Tries = 5, int Wait = 30)
+        internal static IEnumerable<int> Tap(GameHarness H, VirtualPad Pad, VirtualPad.Button Button, Func<bool> Condition, string What, int Tries = 10, int Wait = 30)
         {
             for (int t = 0; t < Tries && !Condition(); t++)
             {

@@ -127,36 +127,9 @@ namespace Tests
         static MenuManager Menu { get { return Game.MenuMan; } }
         static Network Net { get { return Game.GameMan.GameNet; } }
 
-        static bool MenuShown(GameFramework.MenuScreen Screen)
-        {
-            return Menu.CurrentScreen == Screen && Menu.MenuScreenTransitionFrac >= 1.0f;
-        }
-
         static void Say(string What)
         {
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " [" + Environment.ProcessId + "] " + What);
-        }
-
-        /// <summary>
-        /// Taps Button (two frames down, two up) until Condition holds.
-        /// </summary>
-        static IEnumerable<int> Tap(GameHarness H, VirtualPad Pad, Button B, Func<bool> Condition, string What, int Tries = 10, int Wait = 30)
-        {
-            for (int t = 0; t < Tries && !Condition(); t++)
-            {
-                Pad.Set(B, true);
-                yield return H.Frame;
-                yield return H.Frame;
-                Pad.Set(B, false);
-                for (int i = 0; i < Wait && !Condition(); i++)
-                {
-                    yield return H.Frame;
-                }
-            }
-            if (!Condition())
-            {
-                throw new TimeoutException(What + " not seen after " + Tries + " presses of " + B);
-            }
         }
 
         /// <summary>
@@ -165,8 +138,8 @@ namespace Tests
         static IEnumerable<int> Choose(GameHarness H, VirtualPad Pad, string Text, Func<bool> Then, string What)
         {
             Func<bool> OnIt = () => Menu.CurrentScreen.Items.Any(I => I.IsSelected && I.Description == Text);
-            foreach (int f in Tap(H, Pad, Button.DPadDown, OnIt, Text, 10, 3)) yield return f;
-            foreach (int f in Tap(H, Pad, Button.A, Then, What)) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.DPadDown, OnIt, Text, 10, 3)) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, Then, What)) yield return f;
         }
 
         /// <summary>
@@ -179,24 +152,24 @@ namespace Tests
         {
             VirtualPad Pad = new VirtualPad();
             foreach (int f in H.Until(() => Menu.CurrentScreen != null, 300, "a menu screen")) yield return f;
-            foreach (int f in Tap(H, Pad, Button.A, () => MenuShown(Menu.GameChoiceScreen), "the main menu", 10, 40)) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, () => GamePlayTests.MenuShown(Menu.GameChoiceScreen), "the main menu", 10, 40)) yield return f;
             Say("main menu");
-            foreach (int f in Choose(H, Pad, "Online Game", () => MenuShown(Menu.MPMenu), "the online menu")) yield return f;
+            foreach (int f in Choose(H, Pad, "Online Game", () => GamePlayTests.MenuShown(Menu.MPMenu), "the online menu")) yield return f;
             foreach (int f in Choose(H, Pad, "System Link Game", () => Menu.CurrentScreen == Menu.LobbyMenu, "the lobby")) yield return f;
-            foreach (int f in H.Until(() => Net.NetSession != null && MenuShown(Menu.LobbyMenu), 600, "the lobby")) yield return f;
+            foreach (int f in H.Until(() => Net.NetSession != null && GamePlayTests.MenuShown(Menu.LobbyMenu), 600, "the lobby")) yield return f;
             Say((Net.IAmServer ? "hosting" : "joined") + " gamers " + Net.NetSession.AllGamers.Count);
             if (Net.IAmServer)
             {
                 Hosting?.Invoke();
                 foreach (int f in H.Until(() => Net.NetSession.AllGamers.Count == 2, 1500, "a second gamer")) yield return f;
                 Say("second gamer " + Net.NetSession.AllGamers[1].Gamertag);
-                foreach (int f in Tap(H, Pad, Button.DPadRight, () => Menu.mapSelection == 1, "the next track")) yield return f;
+                foreach (int f in LevelEditorTests.Tap(H, Pad, Button.DPadRight, () => Menu.mapSelection == 1, "the next track")) yield return f;
             }
-            foreach (int f in Tap(H, Pad, Button.A, () => Menu.MenuPlayers[Menu.SelectedPadIndex].actualStep == MenuManager.PlayerStruct.step.CHOOSE_SHIP, "the ships")) yield return f;
-            foreach (int f in Tap(H, Pad, Button.DPadRight, () => Menu.MenuPlayers[Menu.SelectedPadIndex].shipModel == 1, "the next ship")) yield return f;
-            foreach (int f in Tap(H, Pad, Button.A, () => Menu.MenuPlayers[Menu.SelectedPadIndex].actualStep == MenuManager.PlayerStruct.step.CHOOSE_COLOUR, "the colours")) yield return f;
-            foreach (int f in Tap(H, Pad, Button.DPadRight, () => Menu.MenuPlayers[Menu.SelectedPadIndex].ColourChoice == 1, "the next colour")) yield return f;
-            foreach (int f in Tap(H, Pad, Button.A, () => Net.NetSession.LocalGamers[0].IsReady, "ready")) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, () => Menu.MenuPlayers[Menu.SelectedPadIndex].actualStep == MenuManager.PlayerStruct.step.CHOOSE_SHIP, "the ships")) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.DPadRight, () => Menu.MenuPlayers[Menu.SelectedPadIndex].shipModel == 1, "the next ship")) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, () => Menu.MenuPlayers[Menu.SelectedPadIndex].actualStep == MenuManager.PlayerStruct.step.CHOOSE_COLOUR, "the colours")) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.DPadRight, () => Menu.MenuPlayers[Menu.SelectedPadIndex].ColourChoice == 1, "the next colour")) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, () => Net.NetSession.LocalGamers[0].IsReady, "ready")) yield return f;
             Say("ready, map " + Menu.mapSelection);
             foreach (int f in H.Until(() => Game.GameMan.Active, 3000, "the race")) yield return f;
             Say("race " + (Net.IAmServer ? "hosted " : "joined ") + Game.GameMan.CurRaceInfo.LevelName() + " humans " + Game.GameMan.Players.Count(P => P.PadIndex >= 0));
@@ -213,10 +186,10 @@ namespace Tests
             Player Me = Game.GameMan.Players[Game.GameMan.LocalPlayerIndex()];
             foreach (int f in H.Until(() => Steer(Pad, Me), 30000, "the finish")) yield return f;
             Say("finished " + Me.PlayerRaceState + " position " + Me.FinalRacePosition + "; others " + string.Join(",", Game.GameMan.Players.Select(P => P.Name + " " + P.PlayerRaceState + " " + P.ArmourLevel)));
-            foreach (int f in Tap(H, Pad, Button.A, () => Menu.CurrentScreen == Menu.PostGameInGame, "the results", 200, 30)) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, () => Menu.CurrentScreen == Menu.PostGameInGame, "the results", 200, 30)) yield return f;
             Say("results");
             for (int i = 0; i < 60; i++) yield return H.Frame;
-            foreach (int f in Tap(H, Pad, Button.A, () => MenuShown(Menu.LobbyMenu), "the lobby again", 40, 40)) yield return f;
+            foreach (int f in LevelEditorTests.Tap(H, Pad, Button.A, () => GamePlayTests.MenuShown(Menu.LobbyMenu), "the lobby again", 40, 40)) yield return f;
             Say("lobby again, gamers " + Net.NetSession.AllGamers.Count);
             for (int i = 0; i < 60; i++) yield return H.Frame;
             if (Net.IAmServer)
@@ -227,7 +200,7 @@ namespace Tests
             }
             else
             {
-                foreach (int f in Tap(H, Pad, Button.B, () => Net.NetSession == null, "leaving")) yield return f;
+                foreach (int f in LevelEditorTests.Tap(H, Pad, Button.B, () => Net.NetSession == null, "leaving")) yield return f;
                 Say("left");
             }
         }
