@@ -219,8 +219,8 @@ namespace JaltaFen
             
             #region JoinServer
             // Blocks the update thread, sleeping 1 ms per attempt, until the client connection
-            // initializes: it fails only while an earlier search still runs (a few seconds) or
-            // with no signed-in gamer on the menu pad, which the checks above rule out.
+            // initializes; there is no retry limit, so a connection that never comes up hangs the
+            // menu.
             while (!Game.GameMan.GameNet.InitializeClientConnection())
             {
                 System.Threading.Thread.Sleep(1);
