@@ -85,9 +85,9 @@ namespace GameFramework
         }
         public string GetCameraName()
         {
-            // Only the upper bound is checked here. The reset value is saved, so a stale index
-            // does not come back next run.
-            if (GameFrame.GameSettings.CameraMode >= CameraNames.Length)
+            // An index out of range either way resets to 0. The reset value is saved, so a stale
+            // index does not come back next run.
+            if (GameFrame.GameSettings.CameraMode >= CameraNames.Length || GameFrame.GameSettings.CameraMode < 0)
             {
                 GameFrame.GameSettings.CameraMode = 0;
                 GameFrame.GameSettings.Save();

@@ -211,7 +211,7 @@ namespace GameFramework
             if (FrameworkGameMan.QuitRequested == true)
             {
                 FrameworkGameMan.AbortAllThreads();
-                UpdateThreadExit.Set(); UpdateThreadStart.Set(); UpdateThread.Join();
+                if (UpdateThread != null) { UpdateThreadExit.Set(); UpdateThreadStart.Set(); UpdateThread.Join(); }
                 FrameworkGameMan.StopRumble();
                 this.Exit();
             }

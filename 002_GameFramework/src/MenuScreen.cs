@@ -307,6 +307,7 @@ namespace GameFramework
             Vector2 TextPos = curPos;
             TextPos.X = TextPos.X + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mTextOffset.X;
             TextPos.Y = TextPos.Y + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mTextOffset.Y;
+            GameFrame.BaseGame().FrameworkMenuMan.FontSpriteBatch.DrawString(GameFrame.BaseGame().FrameworkMenuMan.MenuTitleText, GameFrame.BaseGame().FrameworkMenuMan.GetSafeString(GameFrame.BaseGame().FrameworkMenuMan.MenuTitleText, Title.ToUpper()), TextPos, GameFrame.BaseGame().FrameworkMenuMan.HeadColour);
 
 
             curPos.X = curPos.X + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mTextOffset.X;
@@ -327,7 +328,7 @@ namespace GameFramework
                 Skip = CurrentSelection - MaxItemsOnList + 1;
             }
 
-            // With more than fifteen entries, a scrollbar box is worked out with a height of
+            // With more than fifteen entries, a scrollbar box is drawn with a height of
             // 15/TotalItems of the list height. With 30 entries and a 20-pixel LineSpacing the
             // list is 300 pixels tall and the bar is 150, moved down by Skip/TotalItems of the
             // list height.
@@ -347,6 +348,7 @@ namespace GameFramework
                 Area.X = Area.X + (int)(Area.Width/8f);
                 float Factor = ((float)Skip/(float)TotalItems);
                 Area.Y = Area.Y +  ( (int)(Factor * (GameFrame.BaseGame().FrameworkMenuMan.MenuText.LineSpacing * MaxItemsOnList)));
+                GameFrame.BaseGame().FrameworkMenuMan.FontSpriteBatch.Draw(GameFrame.BaseGame().FrameworkMenuMan.mWhite, Area, Splaycol);
 
  
             }

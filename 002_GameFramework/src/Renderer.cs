@@ -104,15 +104,14 @@ namespace GameFramework
         //Color of un-shadowed shadows
         public Color CurrentShadowColour()
         {
-            // brightness is scaled to 0..255 and cast to byte. The default 1.5 gives 382.5, which
-            // does not fit in 0..255, so the cast does not produce a plain clamp.
-            return new Color((byte)(255.0f * brightness), (byte)(255.0f * brightness), (byte)(255.0f * brightness), (byte)(255.0f * brightness));
+            // brightness is clamped to 0..1 by Color, so the default 1.5 gives full white.
+            return new Color(brightness, brightness, brightness, brightness);
         }
 
         //Color of completely shadowed shadows
         public Color CurrentFullShadowColour()
         {
-            return new Color((byte)(255.0f * brightness), (byte)(255.0f * brightness), (byte)(255.0f * brightness), (byte)(255.0f * brightness));
+            return new Color(brightness, brightness, brightness, brightness);
         }
 
         
@@ -862,7 +861,7 @@ namespace GameFramework
             VertexBuffer mLinesBuffer;	       
 
             VertexPositionTexture[] Verts = new VertexPositionTexture[PtList.Count];
-            // A new vertex buffer is created on every call.
+            // A new vertex buffer is created on every call and released after the draw.
             mLinesBuffer = new VertexBuffer(GameFrame.graphics.GraphicsDevice, VertexPositionTexture.VertexDeclaration, PtList.Count, BufferUsage.WriteOnly);
             effect.Parameters["World"].SetValue(Matrix.Identity);
             
@@ -886,6 +885,8 @@ namespace GameFramework
                 GameFrame.graphics.GraphicsDevice.DrawPrimitives(PrimitiveType.LineList, 0, PtList.Count / 2);
                 GameFrame.GameRenderer.DIPCallCount++;
             }
+            GameFrame.graphics.GraphicsDevice.SetVertexBuffer(null);
+            mLinesBuffer.Dispose();
         }	
     }
 }

@@ -39,6 +39,8 @@ namespace GameFramework
 			// Without a connected device nothing is written and no error is shown.
 			if (GameFrame.SaveDevice != null && GameFrame.SaveDevice.IsConnected)
 			{
+                StorageContainer container = null;
+                System.IO.Stream stream = null;
                 try
                 {
                     IAsyncResult result = GameFrame.SaveDevice.BeginOpenContainer("Flowrider", null, null);
@@ -46,12 +48,12 @@ namespace GameFramework
                     // Blocks the calling thread until the container opens.
                     result.AsyncWaitHandle.WaitOne();
 
-                    StorageContainer container = GameFrame.SaveDevice.EndOpenContainer(result);
+                    container = GameFrame.SaveDevice.EndOpenContainer(result);
 
                     result.AsyncWaitHandle.Close();
 
                     // Open the file, creating it if necessary.
-                    System.IO.Stream stream = container.CreateFile(FileName);
+                    stream = container.CreateFile(FileName);
 
                     // Convert the object to XML data and put it in the stream.
                     System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Settings));
@@ -67,6 +69,9 @@ namespace GameFramework
                 }
                 catch (System.Exception)
                 {
+                    // A failed write still closes the file and the container.
+                    if (stream != null) stream.Close();
+                    if (container != null) container.Dispose();
                 }
             }
 		}
@@ -77,6 +82,8 @@ namespace GameFramework
         /// </summary>
         public static void Load(string filename, ref Settings GameSettings)
         {
+            StorageContainer container = null;
+            System.IO.Stream stream = null;
             try
             {
                 if (GameFrame.SaveDevice == null || !GameFrame.SaveDevice.IsConnected)
@@ -91,7 +98,7 @@ namespace GameFramework
 
                 result.AsyncWaitHandle.WaitOne();
 
-                StorageContainer container = GameFrame.SaveDevice.EndOpenContainer(result);
+                container = GameFrame.SaveDevice.EndOpenContainer(result);
 
                 result.AsyncWaitHandle.Close();
 
@@ -102,7 +109,7 @@ namespace GameFramework
                 }
 
                 // Open the existing file.
-                System.IO.Stream stream = container.OpenFile(filename, System.IO.FileMode.Open);
+                stream = container.OpenFile(filename, System.IO.FileMode.Open);
 
                 // Read the object back from the XML data in the stream.
                 System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Settings));
@@ -118,6 +125,9 @@ namespace GameFramework
             }
             catch (System.Exception)
             {
+                // A failed read still closes the file and the container.
+                if (stream != null) stream.Close();
+                if (container != null) container.Dispose();
             }
         }
     }
