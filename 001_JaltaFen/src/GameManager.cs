@@ -2877,8 +2877,6 @@ namespace JaltaFen
                                 _player.Update();
                             }
                         }
-
-                        UpdateScoreFloaters();
                     }
                 }
 
@@ -3093,8 +3091,8 @@ namespace JaltaFen
             CurLevelInfo.SetSpawnArea();
 
             // One list per barrier is added before CreateBarrierPhysics, which indexes
-            // BarrierBodies by barrier number. Lists are appended, so entries from an earlier
-            // level remain at the front.
+            // BarrierBodies by barrier number. An earlier level's lists are cleared first.
+            BarrierBodies.Clear();
             for (int i = 0; i < CurLevelInfo.Barrierpoints.Count; i++)
             {
                 BarrierBodies.Add(new List<Body>());

@@ -41,8 +41,6 @@ namespace JaltaFen
                     {
                         lst = new List<HighScoreTableEntry>();
                         Entries.Add(lst);
-                        if (Game.GameMan.GameType != GameManager.eGameType.eSprint)
-                            Entries.Add(lst);
                     }
 
                     int curShip = p.ShipIndex;
@@ -95,6 +93,8 @@ namespace JaltaFen
 
         public void LoadHST(bool ReportError)
         {
+            StorageContainer container = null;
+            Stream stream = null;
             try
             {
                 if (GameFrame.SaveDevice == null || !GameFrame.SaveDevice.IsConnected)
@@ -108,7 +108,7 @@ namespace JaltaFen
                 IAsyncResult result = GameFrame.SaveDevice.BeginOpenContainer("Flowrider", null, null);
                 // This blocks until the storage container is open.
                 result.AsyncWaitHandle.WaitOne();
-                StorageContainer container = GameFrame.SaveDevice.EndOpenContainer(result);
+                container = GameFrame.SaveDevice.EndOpenContainer(result);
                 result.AsyncWaitHandle.Close();
 
                 // If there is no file, Loaded stays false, so UpdateHighScoreTable tries to load
@@ -119,7 +119,7 @@ namespace JaltaFen
                     return;
                 }
 
-                Stream stream = container.OpenFile(filename, FileMode.Open);
+                stream = container.OpenFile(filename, FileMode.Open);
                 // Loaded is set once the file opens, even if the version differs. In that case the
                 // current Entries are kept and the next save overwrites the file with this
                 // version.
@@ -154,7 +154,12 @@ namespace JaltaFen
                 stream.Close();
                 container.Dispose();
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A failed read still closes the file and the container.
+                if (stream != null) stream.Close();
+                if (container != null) container.Dispose();
+            }
         }
 
         private int CountAllEntries()
@@ -169,17 +174,19 @@ namespace JaltaFen
         {
             if (GameFrame.SaveDevice != null && GameFrame.SaveDevice.IsConnected)
             {
+                StorageContainer container = null;
+                Stream stream = null;
                 try
                 {
                     IAsyncResult result = GameFrame.SaveDevice.BeginOpenContainer("Flowrider", null, null);
                     result.AsyncWaitHandle.WaitOne();
-                    StorageContainer container = GameFrame.SaveDevice.EndOpenContainer(result);
+                    container = GameFrame.SaveDevice.EndOpenContainer(result);
                     result.AsyncWaitHandle.Close();
 
 
                     // CreateFile replaces any existing file, so the whole table is rewritten each
                     // time.
-                    Stream stream = container.CreateFile(filename);
+                    stream = container.CreateFile(filename);
 
                     BinaryWriter writer = new BinaryWriter(stream);
                     writer.Write(HST_FILE_VERSION);
@@ -201,7 +208,12 @@ namespace JaltaFen
                     stream.Close();
                     container.Dispose();
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    // A failed write still closes the file and the container.
+                    if (stream != null) stream.Close();
+                    if (container != null) container.Dispose();
+                }
             }
         }
     }

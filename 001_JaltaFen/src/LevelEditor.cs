@@ -851,10 +851,10 @@ namespace JaltaFen
             }
 
             // Side-path points are walked backwards from the join at main point LastPt, inheriting
-            // that point's target and distance. A segment that crosses the current target's line
-            // makes the target step back one checkpoint, wrapping to the last one. The distance
-            // then restarts from that checkpoint's midpoint, and j++ retests the same point
-            // against the new target.
+            // that point's target and distance. A segment that crosses the line of the checkpoint
+            // behind the current target makes the target step back to it, wrapping to the last
+            // one. The distance then restarts from that checkpoint's midpoint, and j++ retests the
+            // same point against the checkpoint behind the new target.
             for (int i = 0; i < Game.GameMan.CurLevelInfo.PathPoints.Count; i++)
             {
                 Path P = Game.GameMan.CurLevelInfo.PathPoints[i];
@@ -867,7 +867,8 @@ namespace JaltaFen
                 {
                     Vector3 StartPoint = P.Splinepoints[j].Point;
 
-                    if (Intersects(EndPoint2, StartPoint, Game.GameMan.CurLevelInfo.Checkpoints[NextCheckpoint2].Begin, Game.GameMan.CurLevelInfo.Checkpoints[NextCheckpoint2].End, out TestIntersection))
+                    int PrevCheckpoint2 = (NextCheckpoint2 + Game.GameMan.CurLevelInfo.Checkpoints.Count - 1) % Game.GameMan.CurLevelInfo.Checkpoints.Count;
+                    if (Intersects(EndPoint2, StartPoint, Game.GameMan.CurLevelInfo.Checkpoints[PrevCheckpoint2].Begin, Game.GameMan.CurLevelInfo.Checkpoints[PrevCheckpoint2].End, out TestIntersection))
                     {
                         DistToCheckpoint2 = 0;
                         NextCheckpoint2 -= 1;
@@ -1347,10 +1348,9 @@ namespace JaltaFen
                 }
             }
 
-            // Left movement doesn't multiply by InputSpeed, unlike the other three directions.
             if (Game.MenuMan.Input.LeftPressedVal() > 0)
             {
-                LE_CursorPos.X -= Game.MenuMan.Input.LeftPressedVal() * Game.GameMan.ElapsedGameTime() * 550;
+                LE_CursorPos.X -= InputSpeed * Game.MenuMan.Input.LeftPressedVal() * Game.GameMan.ElapsedGameTime() * 550;
                 InputSpeed += 0.1f;
             }
             else if (Game.MenuMan.Input.RightPressedVal() > 0)
@@ -1764,6 +1764,14 @@ namespace JaltaFen
                 p.Point = p.Point + Transform;
             }
 
+            foreach (Path path in info.PathPoints)
+            {
+                foreach (SplinePoint p in path.Splinepoints)
+                {
+                    p.Point = p.Point + Transform;
+                }
+            }
+
             foreach (ObjectPoint p in info.Objectpoints)
             {
                 p.Transform.Translation += Transform;
@@ -1836,7 +1844,7 @@ namespace JaltaFen
                         SplinePoint p0;
                         if (i > 0)
                         {
-                            p0 = path.Splinepoints[(i - 1) % Game.GameMan.CurLevelInfo.Splinepoints.Count];
+                            p0 = path.Splinepoints[(i - 1) % path.Splinepoints.Count];
                         }
                         else
                         {
@@ -2156,9 +2164,7 @@ namespace JaltaFen
                     Matrix S = Matrix.CreateScale(5);
                     S.Translation = Bridgepoint.Begin;
 
-                    // Bridge and barrier end markers are highlighted from CP_HighlightEnd, not
-                    // BP_HighlightEnd.
-                    if ((Bridgepoint == DragBridgepointHighlight) && !CP_HighlightEnd)
+                    if ((Bridgepoint == DragBridgepointHighlight) && !BP_HighlightEnd)
                     {
                         GameFramework.GameFrame.GameRenderer.RenderSprite(ref S, CPEndSelected, GameFramework.GameFrame.GameRenderer.Basic, ref world, ref BridgepointPlacementCol);
                     }
@@ -2169,7 +2175,7 @@ namespace JaltaFen
 
                     S.Translation = Bridgepoint.End;
 
-                    if ((Bridgepoint == DragBridgepointHighlight) && CP_HighlightEnd)
+                    if ((Bridgepoint == DragBridgepointHighlight) && BP_HighlightEnd)
                     {
                         GameFramework.GameFrame.GameRenderer.RenderSprite(ref S, CPEndSelected, GameFramework.GameFrame.GameRenderer.Basic, ref world, ref BridgepointPlacementCol);
                     }
@@ -2210,7 +2216,7 @@ namespace JaltaFen
                     Matrix S = Matrix.CreateScale(5);
                     S.Translation = Barrierpoint.Begin;
 
-                    if ((Barrierpoint == DragBarrierpointHighlight) && !CP_HighlightEnd)
+                    if ((Barrierpoint == DragBarrierpointHighlight) && !BP_HighlightEnd)
                     {
                         GameFramework.GameFrame.GameRenderer.RenderSprite(ref S, CPEndSelected, GameFramework.GameFrame.GameRenderer.Basic, ref world, ref BarrierpointPlacementCol);
                     }
@@ -2221,7 +2227,7 @@ namespace JaltaFen
 
                     S.Translation = Barrierpoint.End;
 
-                    if ((Barrierpoint == DragBarrierpointHighlight) && CP_HighlightEnd)
+                    if ((Barrierpoint == DragBarrierpointHighlight) && BP_HighlightEnd)
                     {
                         GameFramework.GameFrame.GameRenderer.RenderSprite(ref S, CPEndSelected, GameFramework.GameFrame.GameRenderer.Basic, ref world, ref BarrierpointPlacementCol);
                     }

@@ -95,10 +95,10 @@ namespace JaltaFen
                 {
                     if (Game.GameMan.GameNet != null)
                     {
-                        // In the lobby the session game is ended for all members; otherwise the
+                        // While playing, the session game is ended for all members; otherwise the
                         // host is sent to the game choice screen, overriding the lobby change
                         // above.
-                        if (Game.GameMan.GameNet.NetSession.SessionState == NetworkSessionState.Lobby)
+                        if (Game.GameMan.GameNet.NetSession.SessionState == NetworkSessionState.Playing)
                         {
                             Game.GameMan.GameNet.NetSession.EndGame();
                         }

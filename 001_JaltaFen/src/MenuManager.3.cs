@@ -598,9 +598,8 @@ namespace JaltaFen
 
             string TimeText;
 
-            // Zero is not greater than zero, so an input of exactly 0 comes out as "-0.00". The
-            // unsigned version below tests >= 0 instead, and gives "0.00".
-            if (_Time > 0.0f)
+            // Zero takes the plus sign, so an input of exactly 0 comes out as "+0.00".
+            if (_Time >= 0.0f)
             {
                 if (m > 0)
                 {

@@ -319,19 +319,17 @@ namespace JaltaFen
             float CharacterHeight = 8f;
             float CharacterWidth = 15;
             // Lines is the estimated text width divided by the box width, and may be fractional;
-            // each drawn chunk holds Length / Lines characters.
+            // each drawn chunk holds Length / Lines characters (the whole text when under one
+            // line). The loop draws the whole lines; a fractional remainder is one partial line,
+            // drawn after the loop.
             float Lines = CharacterHeight * text.Length / width;
-            string NewText = text.Substring(0, (int)(text.Length / (Lines)));
-            // A fractional remainder means one partial line is drawn after the loop, so the
-            // full-line count is lowered here.
-            if (Lines != (int)(Lines))
-                Lines--;
+            string NewText = text.Substring(0, Math.Min(text.Length, (int)(text.Length / (Lines))));
 
             for (int i = 1; i <= Lines; i++)
             {
                 position.Y += CharacterWidth;
                 Game.MenuMan.FontSpriteBatch.DrawString(spriteFont, NewText, position, color, rotation, origin, scale, effects, layerDepth);
-                NewText = text.Substring(i * NewText.Length, NewText.Length);
+                NewText = text.Substring(i * NewText.Length, Math.Min(NewText.Length, text.Length - i * NewText.Length));
 
             }
             if (Lines != (int)(Lines))

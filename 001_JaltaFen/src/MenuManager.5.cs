@@ -714,9 +714,10 @@ namespace JaltaFen
                 Game.MenuMan.FontSpriteBatch.Begin();
                 Game.MenuMan.FontSpriteBatch.Draw(TitleScreenTex, Rect, Color.White);
 
-                // Scale is the texture width divided by the render target width. The offsets of
-                // 197 and 184 are multiplied by it when placing the animation frame.
-                float Scale = (float)TitleScreenTex.Width / (float)Game.MenuMan.ScreenRenderTarget.Width;
+                // Scale is the render target width divided by the texture width, the stretch of
+                // the background. The offsets of 197 and 184 are multiplied by it when placing the
+                // animation frame.
+                float Scale = (float)Game.MenuMan.ScreenRenderTarget.Width / (float)TitleScreenTex.Width;
                 // The frame index wraps with the modulo, so the animation loops at 15 frames per
                 // second.
                 Texture2D Frame = TitleScreenAnim[(int)TitleScreenFrame % TitleScreenAnim.Length];

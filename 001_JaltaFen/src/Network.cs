@@ -258,10 +258,12 @@ namespace JaltaFen
             catch (NetworkException nne)
             {
                 Console.WriteLine("icc " + nne.ToString());
+                SearchingForServers = false;
             }
             catch (GamerPrivilegeException gpe)
             {
                 Console.WriteLine("icc2 " + gpe.ToString());
+                SearchingForServers = false;
             }
             return true;
         }

@@ -26,6 +26,8 @@ namespace JaltaFen
         /// </summary>
         public void LoadPR(bool ReportError, string Name)
         {
+            StorageContainer container = null;
+            Stream stream = null;
             try
             {
                 // The filename is stored even when the device is unavailable, because SaveRecords
@@ -50,7 +52,7 @@ namespace JaltaFen
                 async.AsyncWaitHandle.WaitOne();
 
                 // Get the StorageContainer object.
-                StorageContainer container = GameFramework.GameFrame.SaveDevice.EndOpenContainer(async);
+                container = GameFramework.GameFrame.SaveDevice.EndOpenContainer(async);
 
                 // Close the wait handle.
                 async.AsyncWaitHandle.Close();
@@ -62,7 +64,6 @@ namespace JaltaFen
                 }
 
                 //open the file
-                Stream stream;
                 stream = container.OpenFile(filename, FileMode.Open);
 
                 //Create a reader
@@ -139,7 +140,9 @@ namespace JaltaFen
             }
             catch (Exception)
             {
-                //no exceptions throw
+                //no exceptions throw; a failed read still closes the file and the container
+                if (stream != null) stream.Close();
+                if (container != null) container.Dispose();
             }
         }
 
@@ -431,6 +434,8 @@ namespace JaltaFen
             if (GameFramework.GameFrame.SaveDevice != null &&
                     GameFramework.GameFrame.SaveDevice.IsConnected == true )
             {
+                StorageContainer container = null;
+                Stream stream = null;
                 try
                 {
                     //// Open a storage container.
@@ -440,12 +445,11 @@ namespace JaltaFen
                     async.AsyncWaitHandle.WaitOne();
 
                     // Get the StorageContainer object.
-                    StorageContainer container = GameFramework.GameFrame.SaveDevice.EndOpenContainer(async);
+                    container = GameFramework.GameFrame.SaveDevice.EndOpenContainer(async);
 
                     // Close the wait handle.
                     async.AsyncWaitHandle.Close();
 
-                    Stream stream;
                     // CreateFile replaces the previous file, so the whole record set is rewritten
                     // each time.
                     stream = container.CreateFile(filename);
@@ -508,7 +512,9 @@ namespace JaltaFen
                 }
                 catch (Exception)
                 {
-                    //no exceptions throw
+                    //no exceptions throw; a failed write still closes the file and the container
+                    if (stream != null) stream.Close();
+                    if (container != null) container.Dispose();
                 }
             }
         }

@@ -197,6 +197,9 @@ namespace JaltaFen
 
         public Vector2 GetPointToReadVelAt()
         {
+            // The editor can delete every placed object while HasMoveableObjects still holds.
+            if (PlacedObjects.Count == 0)
+                return Vector2.Zero;
             int index = Game.GameMan.LevelRandom.Next(PlacedObjects.Count);
  
             return new Vector2(PlacedObjects[index].Transform.M41, PlacedObjects[index].Transform.M42);

@@ -1444,7 +1444,7 @@ namespace JaltaFen
             {
                 // Example: with 20 points, 21.4 becomes 1.4.
                 DistRound -= Game.GameMan.CurLevelInfo.Splinepoints.Count;
-                LocalSplineIndex = 0;
+                LocalSplineIndex = (int)DistRound;
             }
 
             int Next = LocalSplineIndex + 1;
@@ -2521,9 +2521,9 @@ namespace JaltaFen
         public void TurnToFace(Vector2 Dir, float TurnRate)
         {
             float Bod = PhysBody.Rotation;
-            // Brings the body angle back near (-π, π] by whole turns, so it can be compared with
+            // Brings the body angle back into [-π, π) by whole turns, so it can be compared with
             // Atan2.
-            int WholePart = (int)((PhysBody.Rotation + Math.PI) / (2 * Math.PI));
+            int WholePart = (int)Math.Floor((PhysBody.Rotation + Math.PI) / (2 * Math.PI));
             Bod -= WholePart * (float)(Math.PI * 2);
             float AfForce = (float)Math.Atan2(Dir.Y, Dir.X);
             float Dist = Math.Abs(AfForce - Bod);

@@ -91,7 +91,7 @@ namespace JaltaFen.RENNERIXFluidSim
         public Thread VortonThread;
         private bool Inited;
 
-        Xna.Color VortClearColour = new Xna.Color(0, 0, 0, 1);
+        Xna.Color VortClearColour = new Xna.Color(0, 0, 0, 255);
 
         float VelAtMax = 128.0f;
         float g_VortonSize = 0.4f; // of VelRenderTargetWidth
@@ -504,9 +504,6 @@ namespace JaltaFen.RENNERIXFluidSim
         {
             VortonThreadStart.WaitOne();
             if (VortonThreadExit.WaitOne(0)) return;
-            // This flag stops the main thread from changing the active and free lists while the
-            // step runs.
-            VortonThreadRunning = true;
             float TimeNow = 1.0f / 30.0f;
             mVortonTimeNow += TimeNow;
             Game.GameMan.VortonWorld.Step(TimeNow);
@@ -531,6 +528,10 @@ namespace JaltaFen.RENNERIXFluidSim
                 this.mPclOpKillAgeVortons.Operate(mParticleGroupVortons.ActiveList, mParticleGroupVortons.FreeList, mVortonTimeNow, fTimeNowVortons);
                 this.mPclOpEmitVortons.Operate(mParticleGroupVortons.ActiveList, mParticleGroupVortons.FreeList, fTimeNowVortons, mVortonTimeNow);
 
+                // This flag stops the main thread from changing the active and free lists while the
+                // step runs. It is set here, before the thread is released, so the next update
+                // cannot find it still clear while the step runs.
+                VortonThreadRunning = true;
                 VortonThreadStart.Set();
 
                 RenderVortonsThisUpdate = true;
@@ -563,7 +564,7 @@ namespace JaltaFen.RENNERIXFluidSim
             Vector3 vTempVel = rVorton.mVelocity;
             // vSphereVel = vVelFlow - vVelStrength - vVelStrengthDueToRotation
             Vector3 vVelFlowStrength = new Microsoft.Xna.Framework.Vector3(0.0f, 0.0f, 0.0f);
-            rVorton.AccumulateVelocity(vVelFlowStrength, vContactPtWorld);
+            rVorton.AccumulateVelocity(ref vVelFlowStrength, vContactPtWorld);
 
             Vector3 vSphereVel = vTempVel - vVelFlowStrength - vPrevVel;
             rVorton.AssignByVelocity(vContactPtWorld, -vSphereVel);
@@ -1746,7 +1747,10 @@ namespace JaltaFen.RENNERIXFluidSim
 
             // HdrBlendable allows signed float blending of overlapping vortons; PreserveContents
             // keeps the data for GetData read-back after the target changes.
-            // On the PC HdrBlendable is HalfVector4, the name MonoGame's GetData takes.
+            // On the PC HdrBlendable is HalfVector4, the name MonoGame's GetData takes. The previous
+            // level's targets and buffers are released before new ones are made.
+            if (VelRenderTarg != null) VelRenderTarg.Dispose();
+            if (VelRenderTargNegY != null) VelRenderTargNegY.Dispose();
             VelRenderTarg = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, (int)VelRenderTargetWidth, (int)VelRenderTargetHeight, false, SurfaceFormat.HalfVector4, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
             VelRenderTargNegY = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, (int)VelRenderTargetWidth, (int)VelRenderTargetHeight, false, SurfaceFormat.HalfVector4, DepthFormat.None, 0, RenderTargetUsage.PreserveContents);
             LastKnownVel = new Vector2[(int)(VelRenderTargetWidth * VelRenderTargetHeight)];
@@ -1788,6 +1792,8 @@ namespace JaltaFen.RENNERIXFluidSim
                 }
             }
 
+            if (TracerVB != null) TracerVB.Dispose();
+            if (TracerIB != null) TracerIB.Dispose();
             TracerVB = new VertexBuffer(GameFramework.GameFrame.graphics.GraphicsDevice, VertexPositionTexture.VertexDeclaration, NUM_TRACERS_PER_TRACER_FRAME * 4, BufferUsage.WriteOnly);
             TracerIB = new IndexBuffer(GameFramework.GameFrame.graphics.GraphicsDevice, IndexElementSize.SixteenBits, NUM_TRACERS_PER_TRACER_FRAME * 6, BufferUsage.WriteOnly);
             TracerIB.SetData<ushort>(TracerIndices);
@@ -1799,6 +1805,8 @@ namespace JaltaFen.RENNERIXFluidSim
             {
                 for (int frame = 0; frame < NUM_TRACER_FRAMES; frame++)
                 {
+                    if (TracerRenderTarget[player, frame] != null) TracerRenderTarget[player, frame].Dispose();
+                    if (TracerRenderTarget_Alt[player, frame] != null) TracerRenderTarget_Alt[player, frame].Dispose();
                     TracerRenderTarget[player, frame] = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, TRACER_RT_WIDTH, TRACER_RT_HEIGHT, false, SurfaceFormat.Vector2, DepthFormat.None);
                     TracerRenderTarget_Alt[player, frame] = new RenderTarget2D(GameFramework.GameFrame.graphics.GraphicsDevice, TRACER_RT_WIDTH, TRACER_RT_HEIGHT, false, SurfaceFormat.Vector2, DepthFormat.None);
                 }

@@ -42,9 +42,9 @@ namespace JaltaFen.RENNERIXFluidSim
             this.SetRadius(fRadius);
         }
         /// <summary>
-        /// vVelocity is a value parameter, so the accumulated sum is not seen by the caller.
+        /// Adds the velocity this vorton induces at vPosQuery to the caller's vVelocity.
         /// </summary>
-        public void AccumulateVelocity(Vector3 vVelocity, Vector3 vPosQuery)
+        public void AccumulateVelocity(ref Vector3 vVelocity, Vector3 vPosQuery)
         {
             Vector3 diff = vPosQuery - mPosition;
             // Despite the name this is the squared radius, (mSize/2)^2, compared against the
