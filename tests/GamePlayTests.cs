@@ -58,10 +58,13 @@ namespace Tests
         public void ARaceRunsToTheResultsAndItsTimeBecomesThePersonalRecord()
         {
             float RaceTime = 0, RecordTime = 0;
-            GameHarness H = GameHarness.Run(h => Race(h, (Race, Record) => { RaceTime = Race; RecordTime = Record; }));
+            int HighScores = 0;
+            GameHarness H = GameHarness.Run(h => Race(h, (Race, Record, Scores) => { RaceTime = Race; RecordTime = Record; HighScores = Scores; }));
 
             Assert.True(RaceTime > 0);
             Assert.Equal(RaceTime, RecordTime);
+            // The saved table holds the race's best time and best lap, once each.
+            Assert.Equal(2, HighScores);
             Assert.Single(Directory.GetFiles(H.StorageRoot, "Player 0_PR.DAT", SearchOption.AllDirectories));
             Assert.Single(Directory.GetFiles(H.StorageRoot, "AllHST.DAT", SearchOption.AllDirectories));
         }
@@ -86,10 +89,10 @@ namespace Tests
 
         /// <summary>
         /// Starts the race, steers through every checkpoint of every lap, then goes on to the
-        /// results and back to the race list, handing over the race time and the personal record's
-        /// time.
+        /// results and back to the race list, handing over the race time, the personal record's
+        /// time and the number of the race's records in the saved high-score table.
         /// </summary>
-        static IEnumerable<int> Race(GameHarness H, Action<float, float> Finished)
+        static IEnumerable<int> Race(GameHarness H, Action<float, float, int> Finished)
         {
             foreach (int f in StartRace(H)) yield return f;
             Player P = Game.GameMan.Players[0];
@@ -99,8 +102,11 @@ namespace Tests
 
             foreach (int f in H.PressUntil(Keys.Enter, () => Menu.CurrentScreen == Menu.PostGameInGame, "the results")) yield return f;
             foreach (int f in H.PressUntil(Keys.Enter, () => MenuShown(Menu.SPSelectionScreen), "the race list again")) yield return f;
+            HighScoreTable Saved = new HighScoreTable("All");
+            Saved.LoadHST(false);
             Finished((float)P.LapTimes[P.LapTimes.Length - 1].TotalMilliseconds,
-                Game.GameMan.PRecord.GetEntryFor(MenuManager.RACEIDS.RACE_TEST).Time);
+                Game.GameMan.PRecord.GetEntryFor(MenuManager.RACEIDS.RACE_TEST).Time,
+                Saved.GetListFor(MenuManager.RACEIDS.RACE_TEST).Count);
         }
     }
 }

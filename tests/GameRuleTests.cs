@@ -2,10 +2,13 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using FarseerPhysics.Dynamics;
 using GameFramework;
 using JaltaFen;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Storage;
 using Xunit;
+using Game = JaltaFen.Game;
 
 namespace Tests
 {
@@ -130,6 +133,24 @@ namespace Tests
             Players.Sort(new GameManager.PlayerPositionComparer());
 
             Assert.Equal(new[] { Finished, Lap3, Lap2Cp4Nearer, Lap2Cp4, Lap2Cp1 }, Players);
+        }
+
+        /// <summary>
+        /// A ship that has spun almost three half turns clockwise (its body angle just above -3
+        /// pi, the same heading as -pi + 0.1) and is steered to 3 radians turns clockwise, the
+        /// short way of 0.24 radians.
+        /// </summary>
+        [Fact]
+        public void SteeringTurnsTheShortWayAfterTheShipHasSpun()
+        {
+            Player P = (Player)RuntimeHelpers.GetUninitializedObject(typeof(Player));
+            P.PhysBody = new Body(new World(Vector2.Zero));
+            P.PhysBody.BodyType = BodyType.Dynamic;
+            P.PhysBody.Rotation = -3 * MathHelper.Pi + 0.1f;
+
+            P.TurnToFace(new Vector2((float)Math.Cos(3.0), (float)Math.Sin(3.0)), 0.5f);
+
+            Assert.Equal(-0.5f, P.PhysBody.AngularVelocity);
         }
     }
 }

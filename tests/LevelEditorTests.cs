@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using JaltaFen;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -79,6 +80,71 @@ namespace Tests
             }
             Assert.Equal(Before + 1, Loaded.Count);
             Assert.Equal(Added, Loaded[Before].Begin);
+        }
+
+        static LevelEditor.SplinePoint Point(float X, float Y)
+        {
+            LevelEditor.SplinePoint P = new LevelEditor.SplinePoint();
+            P.Point = new Vector3(X, Y, 0);
+            return P;
+        }
+
+        static LevelEditor.CheckPoint Line(float X1, float Y1, float X2, float Y2)
+        {
+            LevelEditor.CheckPoint C = new LevelEditor.CheckPoint();
+            C.Begin = new Vector3(X1, Y1, 0);
+            C.End = new Vector3(X2, Y2, 0);
+            return C;
+        }
+
+        /// <summary>
+        /// A rectangular course with a shortcut from main point 1 to main point 4 across
+        /// checkpoint 1's line. The path walk the editor runs before a save (and the level load
+        /// after reading) gives the shortcut's point before the line checkpoint 1 as its target,
+        /// 50 from that line's middle, and the point past it checkpoint 2; a shift moves the
+        /// shortcut with the course.
+        /// </summary>
+        [Fact]
+        public void AShortcutAcrossACheckpointHeadsForItAndShiftsWithTheCourse()
+        {
+            GameManager.LevelInfo Info = new GameManager.LevelInfo();
+            foreach (Vector2 P in new[] { new Vector2(0, 0), new Vector2(100, 0), new Vector2(200, 0), new Vector2(300, 0), new Vector2(300, 100),
+                new Vector2(300, 200), new Vector2(200, 200), new Vector2(100, 200), new Vector2(0, 200), new Vector2(0, 100) })
+            {
+                Info.Splinepoints.Add(Point(P.X, P.Y));
+            }
+            Info.Checkpoints.Add(Line(50, -20, 50, 20));
+            Info.Checkpoints.Add(Line(250, -20, 250, 80));
+            Info.Checkpoints.Add(Line(150, 180, 150, 220));
+            Info.Checkpoints.Add(Line(-20, 120, 20, 120));
+            LevelEditor.Path Shortcut = new LevelEditor.Path();
+            Shortcut.FirstPt = 1;
+            Shortcut.LastPt = 4;
+            Shortcut.Splinepoints.Add(Point(200, 30));
+            Shortcut.Splinepoints.Add(Point(280, 60));
+            Info.PathPoints.Add(Shortcut);
+            Game.GameMan.CurLevelInfo = Info;
+
+            Task Walk = Task.Run(() => Game.GameMan.LevelEd.SetPathDistances());
+            Assert.True(Walk.Wait(TimeSpan.FromSeconds(10)), "the path walk did not end");
+            Assert.Equal(1, Shortcut.Splinepoints[0].NextCheckpoint);
+            Assert.Equal(50, Shortcut.Splinepoints[0].DistToCheckpoint, 3);
+            Assert.Equal(2, Shortcut.Splinepoints[1].NextCheckpoint);
+
+            Game.GameMan.LevelEd.ShiftEverything(new Vector2(10, -5));
+            Assert.Equal(new Vector3(110, -5, 0), Info.Splinepoints[1].Point);
+            Assert.Equal(new Vector3(210, 25, 0), Shortcut.Splinepoints[0].Point);
+        }
+
+        /// <summary>
+        /// The editor can delete every placed object of a level with crates; the flow is still
+        /// read for the objects' turn.
+        /// </summary>
+        [Fact]
+        public void WithEveryObjectDeletedTheFlowStillHasAPointToRead()
+        {
+            Game.GameMan.ObjectManager.PlacedObjects.Clear();
+            Game.GameMan.ObjectManager.GetPointToReadVelAt();
         }
 
         static IEnumerable<int> Edit(GameHarness H, Action<int, Vector3, List<LevelEditor.CheckPoint>> Done)

@@ -33,6 +33,17 @@ namespace Tests
             Settings.Load("UserSettings.xml", ref GameFrame.GameSettings);
             Assert.Equal(0.25f, GameFrame.GameSettings.MusicVolume);
             Assert.False(GameFrame.GameSettings.RumbleOn);
+
+            // A damaged file keeps the settings in memory, and the next save replaces it.
+            string saved = Directory.GetFiles(root, "UserSettings.xml", SearchOption.AllDirectories)[0];
+            File.WriteAllText(saved, "<Settings><MusicVolume>");
+            Settings.Load("UserSettings.xml", ref GameFrame.GameSettings);
+            Assert.Equal(0.25f, GameFrame.GameSettings.MusicVolume);
+            GameFrame.GameSettings.MusicVolume = 0.5f;
+            GameFrame.GameSettings.Save();
+            GameFrame.GameSettings = new Settings();
+            Settings.Load("UserSettings.xml", ref GameFrame.GameSettings);
+            Assert.Equal(0.5f, GameFrame.GameSettings.MusicVolume);
         }
     }
 }
