@@ -307,7 +307,6 @@ namespace GameFramework
             Vector2 TextPos = curPos;
             TextPos.X = TextPos.X + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mTextOffset.X;
             TextPos.Y = TextPos.Y + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mTextOffset.Y;
-            GameFrame.BaseGame().FrameworkMenuMan.FontSpriteBatch.DrawString(GameFrame.BaseGame().FrameworkMenuMan.MenuTitleText, GameFrame.BaseGame().FrameworkMenuMan.GetSafeString(GameFrame.BaseGame().FrameworkMenuMan.MenuTitleText, Title.ToUpper()), TextPos, GameFrame.BaseGame().FrameworkMenuMan.HeadColour);
 
 
             curPos.X = curPos.X + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mTextOffset.X;
