@@ -72,12 +72,9 @@ namespace GameFramework
             // needs no multisampling (Mesa under Xvfb has no multisampled visual).
             graphics.PreferMultiSampling = false;
 
-            // Height goes into SizeX and Width into SizeY. They are assigned crosswise below, so
-            // the back buffer matches the display mode.
-            int SizeX = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height;
-            int SizeY = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width;
-            graphics.PreferredBackBufferWidth = SizeY;
-            graphics.PreferredBackBufferHeight = SizeX;
+            // The back buffer matches the display mode.
+            graphics.PreferredBackBufferWidth = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Width;
+            graphics.PreferredBackBufferHeight = GraphicsAdapter.DefaultAdapter.CurrentDisplayMode.Height;
             graphics.SynchronizeWithVerticalRetrace = true;
             this.IsFixedTimeStep = true;
             // A fixed 33 ms step gives about 30 updates per second.
