@@ -223,7 +223,7 @@ namespace GameFramework
                         }
                         // Aspect ratio is width over height of the area being drawn. A 1280x720
                         // full screen gives about 1.78.
-                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, (float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth()) / ((float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight())), NearClip, FarClip);
+                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() / GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight(), NearClip, FarClip);
                     }
                     break;
                 case eViewPortWindow.eVerticalSplit_Left:
@@ -234,7 +234,7 @@ namespace GameFramework
                         }
                         // Each vertical half is half as wide, so the aspect ratio halves, e.g.
                         // 640/720 gives about 0.89.
-                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, (float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth()) * 0.5f / ((float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight())), NearClip, FarClip);
+                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() * 0.5f / GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight(), NearClip, FarClip);
                     }
                     break;
                 case eViewPortWindow.eVerticalSplit_Right:
@@ -246,7 +246,7 @@ namespace GameFramework
                             // and leaves the last column undrawn.
                             GameFrame.graphics.GraphicsDevice.Viewport = new Viewport((int)GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() / 2, 0, (int)GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() / 2, (int)GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight());
                         }
-                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, (float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth()) * 0.5f / ((float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight())), NearClip, FarClip);
+                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() * 0.5f / GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight(), NearClip, FarClip);
                     }
                     break;
 
@@ -258,7 +258,7 @@ namespace GameFramework
                         }
                         // Each horizontal half is half as tall, so the aspect ratio doubles, e.g.
                         // 1280/360 gives about 3.56.
-                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, (float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth()) / ((float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight()) * 0.5f), NearClip, FarClip);
+                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() / (GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight() * 0.5f), NearClip, FarClip);
                     }
                     break;
                 case eViewPortWindow.eHorizontalSplit_Bottom:
@@ -267,7 +267,7 @@ namespace GameFramework
                         {
                             GameFrame.graphics.GraphicsDevice.Viewport = new Viewport(0, (int)GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight() / 2, (int)GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth(), (int)GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight() / 2);
                         }
-                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, (float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth()) / ((float)(GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight()) * 0.5f), NearClip, FarClip);
+                        projection = Matrix.CreatePerspectiveFieldOfView(ProjAng, GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderWidth() / (GameFrame.BaseGame().FrameworkMenuMan.GetScaledRenderHeight() * 0.5f), NearClip, FarClip);
                     }
                     break;
 
@@ -610,7 +610,7 @@ namespace GameFramework
         }
 
         //Deposit Sprite to be rendered later with instance parameters
-        public void FastRenderSprite2(ref Matrix Transform, Effect effect, ref Vector4 ParmVec)
+        public void FastRenderSpriteWithParams(ref Matrix Transform, Effect effect, ref Vector4 ParmVec)
         {
             // The parameter and the transform share one slot index, so the parameter must be
             // stored before the increment that the second line performs.
