@@ -76,12 +76,6 @@ namespace GameFramework
                 return;
             }
 
-
-            if( IsHidden )
-            {
-                return;
-            }
-
             // PadIndex 0 means the keyboard and 1 and up mean a gamepad, so the pad arrays are
             // indexed with PadIndex minus one; pad 1 reads slot 0.
             if(PadIndex > 0)
@@ -286,7 +280,7 @@ namespace GameFramework
             Area.X = (int)( 300 + GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mFrameOffset.X*0.5f );
             Area.Y = (int)(100+GameFrame.BaseGame().FrameworkMenuMan.CurrentScreen.mFrameOffset.Y * 0.5f);
             Area.Width = 500;
-            Area.Height = (int)500;
+            Area.Height = 500;
 
         
             GameFrame.BaseGame().FrameworkMenuMan.FontSpriteBatch.Begin();
@@ -333,21 +327,21 @@ namespace GameFramework
             // list height.
             if( TotalItems > MaxItemsOnList )
             {
-                float SplayHorz = (GameFrame.BaseGame().FrameworkMenuMan.GetRenderWidth()*0.5f) + 230;
-                float SplayVert = 20;
+                float ScrollBarX = (GameFrame.BaseGame().FrameworkMenuMan.GetRenderWidth()*0.5f) + 230;
+                float ScrollBarInset = 20;
 
-                Color Splaycol = new Color(181,178,150,150);
+                Color ScrollBarColour = new Color(181,178,150,150);
 
                 Area.Width = GameFrame.BaseGame().FrameworkMenuMan.MenuText.LineSpacing;
                 Area.Height = (GameFrame.BaseGame().FrameworkMenuMan.MenuText.LineSpacing) * MaxItemsOnList;
-                Area.X = (int)(SplayHorz + (SplayVert * 5) + 20 - 4);
+                Area.X = (int)(ScrollBarX + (ScrollBarInset * 5) + 20 - 4);
                 Area.Y = (int)(curPos.Y);
                 Area.Width = (int)(Area.Width * 0.8f);
                 Area.Height = (int)((float)Area.Height * MaxItemsOnList / TotalItems);
                 Area.X = Area.X + (int)(Area.Width/8f);
                 float Factor = ((float)Skip/(float)TotalItems);
                 Area.Y = Area.Y +  ( (int)(Factor * (GameFrame.BaseGame().FrameworkMenuMan.MenuText.LineSpacing * MaxItemsOnList)));
-                GameFrame.BaseGame().FrameworkMenuMan.FontSpriteBatch.Draw(GameFrame.BaseGame().FrameworkMenuMan.mWhite, Area, Splaycol);
+                GameFrame.BaseGame().FrameworkMenuMan.FontSpriteBatch.Draw(GameFrame.BaseGame().FrameworkMenuMan.mWhite, Area, ScrollBarColour);
 
  
             }
