@@ -18,10 +18,6 @@ using FarseerPhysics.Dynamics;
 using FarseerPhysics.Factories;
 using FarseerPhysics.DebugViews;
 
-#if WINDOWS || XBOX
-using FarseerPhysics.DebugViewXNA;
-#endif
-
 #endregion
 namespace JaltaFen
 {

@@ -78,4 +78,3 @@ namespace FarseerPhysics.Common
 namespace FarseerPhysics.Controllers { internal static class NamespaceMarker { } }
 namespace FarseerPhysics.Common.PhysicsLogic { internal static class NamespaceMarker { } }
 namespace FarseerPhysics.Common.Decomposition { internal static class NamespaceMarker { } }
-namespace FarseerPhysics.DebugViewXNA { internal static class NamespaceMarker { } }
