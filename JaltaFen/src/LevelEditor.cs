@@ -398,9 +398,9 @@ namespace JaltaFen
 
                 if (Math.Abs(GameFramework.GameFrame.CurrentPadState[PadIndex].ThumbSticks.Right.X) > 0.2f)
                 {
-                    float Speed = 1 + (float)GameFramework.GameFrame.CurrentPadState[PadIndex].ThumbSticks.Right.X * Game.GameMan.ElapsedGameTime()/10;
+                    float ScaleFactor = 1 + GameFramework.GameFrame.CurrentPadState[PadIndex].ThumbSticks.Right.X * Game.GameMan.ElapsedGameTime()/10;
 
-                    Matrix S = Matrix.CreateScale(Speed);
+                    Matrix S = Matrix.CreateScale(ScaleFactor);
                     Matrix.Multiply(ref S, ref DragObjectpointHighlight.Transform, out DragObjectpointHighlight.Transform);
                 }
 
@@ -650,14 +650,14 @@ namespace JaltaFen
 
             // This is the midpoint of checkpoint 0. The start spline index is the main point
             // nearest to it, found by squared distance; on a tie the earliest point wins.
-            Vector3 Diff5 = Game.GameMan.CurLevelInfo.Checkpoints[0].Begin + (Game.GameMan.CurLevelInfo.Checkpoints[0].End - Game.GameMan.CurLevelInfo.Checkpoints[0].Begin) * 0.5f;
+            Vector3 Checkpoint0Mid = Game.GameMan.CurLevelInfo.Checkpoints[0].Begin + (Game.GameMan.CurLevelInfo.Checkpoints[0].End - Game.GameMan.CurLevelInfo.Checkpoints[0].Begin) * 0.5f;
 
             float ClosestSoFar = float.MaxValue;
             Game.GameMan.CurLevelInfo.StartSplineIndex = 0;
 
             for (int i = 0; i < Game.GameMan.CurLevelInfo.Splinepoints.Count; i++)
             {
-                Vector3 Dif = Diff5 - Game.GameMan.CurLevelInfo.Splinepoints[i].Point;
+                Vector3 Dif = Checkpoint0Mid - Game.GameMan.CurLevelInfo.Splinepoints[i].Point;
 
                 if (Dif.LengthSquared() < ClosestSoFar)
                 {
@@ -1551,15 +1551,15 @@ namespace JaltaFen
                         // Behaviour flags 1, 2 and 16 override it in that order of priority.
                         Objectpoint.Transform.M43 = Game.GameMan.FluidSim2.HtAtPt(ref Pos);
 
-                        if ((CurObject.Behaviour & 1) > 0)
+                        if ((CurObject.Behaviour & (int)Behaviour.PLACE_AT_WATERLEVEL) > 0)
                         {
                             Objectpoint.Transform.M43 = Game.GameMan.FluidHeight;
                         }
-                        else if ((CurObject.Behaviour & 2) > 0)
+                        else if ((CurObject.Behaviour & (int)Behaviour.PLACE_JUST_BELOW_WATERLEVEL) > 0)
                         {
                             Objectpoint.Transform.M43 = Game.GameMan.FluidHeight - 1;
                         }
-                        else if (((CurObject.Behaviour & 16) > 0))
+                        else if (((CurObject.Behaviour & (int)Behaviour.PLACE_AT_ROOF_LEVEL) > 0))
                         {
                             Objectpoint.Transform.M43 = Game.GameMan.FluidSim2.RoofLevelApprox(Pos);
                         }

@@ -151,7 +151,7 @@ namespace JaltaFen
 
                 PlaceableObjectList.Add(new PlaceableObjectDef("Gfx/World/LampPost/Lamppost", null, 107, 0.5f, 4, null, null, null, null));
 
-                PlaceableObjectList.Add(new PlaceableObjectDef("Gfx/World/Buoy/BuoyNonAlphabit", "Gfx/World/Buoy/BuoyAlphaBit", 108, 0.08f, 1, InitBouy, null, null, RenderBouy));
+                PlaceableObjectList.Add(new PlaceableObjectDef("Gfx/World/Buoy/BuoyNonAlphabit", "Gfx/World/Buoy/BuoyAlphaBit", 108, 0.08f, 1, InitBuoy, null, null, RenderBuoy));
 
                 PlaceableObjectList.Add(new PlaceableObjectDef("Gfx/World/satelitedish/satelitedish", null, 109, 0.5f, 4, null, null, null, null));
 
@@ -239,9 +239,9 @@ namespace JaltaFen
             ResetCrate(Obj);                                
         }
 
-        private void RenderBouy(PlacedObject Obj,GameManager.eRenderPass Pass)
+        private void RenderBuoy(PlacedObject Obj,GameManager.eRenderPass Pass)
         {
-            Texture2D ArrowTex = Game.GameMan.FluidSim2.ArrowTex[((int)Game.GameMan.FluidSim2.WallTexFrame) % 4];
+            Texture2D ArrowTex = Game.GameMan.FluidSim2.ArrowTex[((int)Game.GameMan.FluidSim2.WallTexFrame) % Game.GameMan.FluidSim2.ArrowTex.Length];
 
             if (Pass == GameManager.eRenderPass.eMainLight)
             {
@@ -273,7 +273,7 @@ namespace JaltaFen
 
         }
 
-        private void InitBouy(PlacedObject Obj)
+        private void InitBuoy(PlacedObject Obj)
         {
             float Density = 1.0f;
 
