@@ -1612,7 +1612,7 @@ namespace JaltaFen
                         GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eVerticalSplit_Right, false);
                     }
 
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; i < MaxNumSplits; i++)
                     {
                         // Generate shadow projection matrix.
                         float minZ = SplitDepths[i];
@@ -1623,7 +1623,7 @@ namespace JaltaFen
                     }
 
                     // Convert clip plane depths from view space to clip space.
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; i < MaxNumSplits; i++)
                     {
                         // These depths are negated because view space looks down -Z. For example,
                         // a split from 1 to 250 becomes the clip range -1 to -250.
@@ -1633,12 +1633,12 @@ namespace JaltaFen
                     }
 
                     // Set the extra clip plane depths to infinity.
-                    if (NumSplits < 3)
+                    if (NumSplits < MaxNumSplits)
                     {
                         // With fewer than three splits, the last live split stretches to the far
                         // depth, and the unused splits collapse onto it so no pixel selects them.
                         lightClipPlanes[NumSplits - 1].Y = -SplitDepths[3];
-                        for (int i = NumSplits; i < 3; i++)
+                        for (int i = NumSplits; i < MaxNumSplits; i++)
                         {
                             lightClipPlanes[i].X = -SplitDepths[3];
                             lightClipPlanes[i].Y = -SplitDepths[3];
@@ -1681,7 +1681,7 @@ namespace JaltaFen
                     Players[FluidSim2.GetIndexOfLocalPlayer()].UpdateGameCamera();
                     GameFrame.GameRenderer.UpdateTransform(Renderer.eViewPortWindow.eFullScreen, false);
 
-                    for (int i = 0; i < 3; i++)
+                    for (int i = 0; i < MaxNumSplits; i++)
                     {
                         // Convert clip plane depths from view space to clip space.
                         lightClipPlanes[i].X = -SplitDepths[i];
@@ -2296,7 +2296,7 @@ namespace JaltaFen
                 // Storing closest in here, as well as the associated distance.
                 play.IsGoingWrongWay = false;
 
-                float ShortestDist2 = System.Single.MaxValue;
+                float ShortestDist = System.Single.MaxValue;
 
                 // The target wraps to checkpoint 0 after the last one, so a lap closes on the
                 // first checkpoint.
@@ -2319,9 +2319,9 @@ namespace JaltaFen
                             new Vector3(play.Pos, 0);
 
                         float Dist = Diff.Length();
-                        if (Dist < ShortestDist2)
+                        if (Dist < ShortestDist)
                         {
-                            ShortestDist2 = Dist;
+                            ShortestDist = Dist;
                             SpInd = i;
                         }
                     }
@@ -2338,9 +2338,9 @@ namespace JaltaFen
                                 new Vector3(play.Pos, 0);
 
                             float Dist = Diff.Length();
-                            if (Dist < ShortestDist2)
+                            if (Dist < ShortestDist)
                             {
-                                ShortestDist2 = Dist;
+                                ShortestDist = Dist;
                                 SpInd = j;
                                 BestPath = CurLevelInfo.PathPoints[i];
                             }
@@ -2368,13 +2368,13 @@ namespace JaltaFen
                         // Determine position along path with dot product
                         // search for which spline pt "viewing" player so we can
                         // also resolve distance to the last checkpoint:
-                        int PrevPath = SpInd - 1;
-                        if (PrevPath < 0)
+                        int PrevSpIndex = SpInd - 1;
+                        if (PrevSpIndex < 0)
                         {
-                            PrevPath = Game.GameMan.CurLevelInfo.Splinepoints.Count - 1;
+                            PrevSpIndex = Game.GameMan.CurLevelInfo.Splinepoints.Count - 1;
                         }
 
-                        Vector3 Hypot = new Vector3(play.Pos, 0) - Game.GameMan.CurLevelInfo.Splinepoints[PrevPath].Point;
+                        Vector3 Hypot = new Vector3(play.Pos, 0) - Game.GameMan.CurLevelInfo.Splinepoints[PrevSpIndex].Point;
                         Vector3 Opposite = new Vector3(play.Pos, 0) - Game.GameMan.CurLevelInfo.Splinepoints[SpInd].Point;
 
                         SafeNormalize(ref Hypot);
@@ -2382,23 +2382,23 @@ namespace JaltaFen
 
                         float DotDef = Vector3.Dot(Opposite, Hypot);
 
-                        int CurDist = 0;
+                        int CurSpIndex = 0;
                         // If the player has already passed SpInd in the direction from the
                         // previous point, the segment is measured from the previous point instead.
                         if (DotDef < 0.0f)
                         {
-                            CurDist = PrevPath;
+                            CurSpIndex = PrevSpIndex;
                         }
                         else
                         {
-                            CurDist = SpInd;
+                            CurSpIndex = SpInd;
                         }
 
                         // Player's pointing wrong way, may want better check than this.
                         if (play.PadIndex >= 0 && play.IsLocal && play.PlayerRaceState == eGameState.InProgress)
                         {
                             Vector3 Forward = Game.GameMan.CurLevelInfo.Splinepoints[SpInd].Point -
-                                Game.GameMan.CurLevelInfo.Splinepoints[PrevPath].Point;
+                                Game.GameMan.CurLevelInfo.Splinepoints[PrevSpIndex].Point;
 
                             SafeNormalize(ref Forward);
 
@@ -2420,7 +2420,7 @@ namespace JaltaFen
                             }
                         }
 
-                        int NextSpIndex = CurDist + 1;
+                        int NextSpIndex = CurSpIndex + 1;
                         if (NextSpIndex >= Game.GameMan.CurLevelInfo.Splinepoints.Count)
                         {
                             NextSpIndex = 0;
@@ -2454,9 +2454,9 @@ namespace JaltaFen
                         // Determine position along path with dot product
                         // search for which spline pt "viewing" player so we can
                         // also resolve distance to the last checkpoint:
-                        int PrevPath = SpInd - 1;
+                        int PrevSpIndex = SpInd - 1;
                         Vector3 PrevPos;
-                        if (PrevPath < 0)
+                        if (PrevSpIndex < 0)
                         {
                             // At the start of a branch path, the previous point is the main-course
                             // point the path leaves from.
@@ -2464,7 +2464,7 @@ namespace JaltaFen
                         }
                         else
                         {
-                            PrevPos = BestPath.Splinepoints[PrevPath].Point;
+                            PrevPos = BestPath.Splinepoints[PrevSpIndex].Point;
                         }
 
                         Vector3 Hypot = new Vector3(play.Pos, 0) - PrevPos;
@@ -2475,18 +2475,18 @@ namespace JaltaFen
 
                         float DotDef = Vector3.Dot(Opposite, Hypot);
 
-                        int CurDist = 0;
+                        int CurSpIndex = 0;
                         if (DotDef < 0.0f)
                         {
-                            CurDist = PrevPath;
+                            CurSpIndex = PrevSpIndex;
                         }
                         else
                         {
-                            CurDist = SpInd;
+                            CurSpIndex = SpInd;
                         }
 
                         LevelEditor.SplinePoint NextSp;
-                        int NextSpIndex = CurDist + 1;
+                        int NextSpIndex = CurSpIndex + 1;
                         if (NextSpIndex >= BestPath.Splinepoints.Count)
                         {
                             // Past the end of a path, the next point is the main-course point the
@@ -2656,7 +2656,7 @@ namespace JaltaFen
                         ScoreFloater ScoreFloat = new ScoreFloater();
                         ScoreFloat.Score = 3;
                         ScoreFloat.Pos = TextPos;
-                        ScoreFloat.Timer = 1.0f;
+                        ScoreFloat.Timer = ScoreFloater.MaxTimer;
                         ScoreFloat.Index = -1;
                         Game.GameMan.ActiveScoreFloaters.Add(ScoreFloat);
                     }
@@ -2665,7 +2665,7 @@ namespace JaltaFen
                         ScoreFloater ScoreFloat = new ScoreFloater();
                         ScoreFloat.Score = 2;
                         ScoreFloat.Pos = TextPos;
-                        ScoreFloat.Timer = 1.0f;
+                        ScoreFloat.Timer = ScoreFloater.MaxTimer;
                         ScoreFloat.Index = -1;
                         Game.GameMan.ActiveScoreFloaters.Add(ScoreFloat);
                     }
@@ -2674,7 +2674,7 @@ namespace JaltaFen
                         ScoreFloater ScoreFloat = new ScoreFloater();
                         ScoreFloat.Score = 1;
                         ScoreFloat.Pos = TextPos;
-                        ScoreFloat.Timer = 1.0f;
+                        ScoreFloat.Timer = ScoreFloater.MaxTimer;
                         ScoreFloat.Index = -1;
                         Game.GameMan.ActiveScoreFloaters.Add(ScoreFloat);
                     }
@@ -2706,7 +2706,7 @@ namespace JaltaFen
                         ScoreFloat.Message = "GO!";
                         ScoreFloat.Score = 0;
                         ScoreFloat.Pos = TextPos;
-                        ScoreFloat.Timer = 1.0f;
+                        ScoreFloat.Timer = ScoreFloater.MaxTimer;
                         ScoreFloat.Index = -1;
                         Game.GameMan.ActiveScoreFloaters.Add(ScoreFloat);
                     }
@@ -2906,50 +2906,50 @@ namespace JaltaFen
         {
             for (int i = 0; i < Pickups.Count; i++)
             {
-                Pickup Play = Pickups[i];
-                if (Play.State == Pickup.PickupState.eSpawned)
+                Pickup CurPickup = Pickups[i];
+                if (CurPickup.State == Pickup.PickupState.eSpawned)
                 {
-                    Play.Pos += (float)Game.GameMan.ElapsedGameTime() * Play.Vel;
-                    Play.Frame += (float)Game.GameMan.ElapsedGameTime() * Pickup.AnimSpeed;
-                    Play.PickupTime -= Game.GameMan.ElapsedGameTime();
-                    if (Play.PickupTime < 0)
+                    CurPickup.Pos += Game.GameMan.ElapsedGameTime() * CurPickup.Vel;
+                    CurPickup.Frame += Game.GameMan.ElapsedGameTime() * Pickup.AnimSpeed;
+                    CurPickup.PickupTime -= Game.GameMan.ElapsedGameTime();
+                    if (CurPickup.PickupTime < 0)
                     {
-                        Play.State = Pickup.PickupState.eTimedOut;
+                        CurPickup.State = Pickup.PickupState.eTimedOut;
                     }
 
                     // Spawned pickups loop through the 12 frames. Picked-up ones play them once
                     // and are then removed.
-                    if (Play.Frame > Pickup.NumPickedUpFrames)
+                    if (CurPickup.Frame > Pickup.NumPickedUpFrames)
                     {
-                        Play.Frame -= Pickup.NumPickedUpFrames;
+                        CurPickup.Frame -= Pickup.NumPickedUpFrames;
                     }
 
                     foreach (Player _p in Players)
                     {
-                        Vector2 Diff = _p.Pos - Play.Pos;
+                        Vector2 Diff = _p.Pos - CurPickup.Pos;
                         if (Diff.LengthSquared() < (30 * 30))
                         {
                             // If the nearest player in range refuses the pickup, other players are
                             // not tried this frame.
-                            if (_p.Pickup(Play.Type) == false)
+                            if (_p.Pickup(CurPickup.Type) == false)
                             {
                                 break;
                             }
-                            Play.State = Pickup.PickupState.ePickedUp;
-                            Play.Tex = PickupPickedupTex;
-                            Play.Frame = 0;
+                            CurPickup.State = Pickup.PickupState.ePickedUp;
+                            CurPickup.Tex = PickupPickedupTex;
+                            CurPickup.Frame = 0;
                             break;
                         }
                     }
                 }
                 else
                 {
-                    Play.Frame += (float)Game.GameMan.ElapsedGameTime() * Pickup.AnimSpeed;
-                    if (Play.Frame >= Pickup.NumPickedUpFrames || Play.State == Pickup.PickupState.eTimedOut)
+                    CurPickup.Frame += Game.GameMan.ElapsedGameTime() * Pickup.AnimSpeed;
+                    if (CurPickup.Frame >= Pickup.NumPickedUpFrames || CurPickup.State == Pickup.PickupState.eTimedOut)
                     {
                         // i is stepped back so that the element shifted into this slot is not
                         // skipped.
-                        Pickups.Remove(Play);
+                        Pickups.Remove(CurPickup);
                         i--;
                     }
                 }
