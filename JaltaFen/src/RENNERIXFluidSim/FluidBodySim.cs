@@ -27,7 +27,7 @@ namespace JaltaFen.RENNERIXFluidSim
 
         const int MAX_HUMAN_RACERS = 2;
 
-        const int BUIDING_FILE_VERSION = 111;
+        const int BUILDING_FILE_VERSION = 111;
 
         public const bool VortonSimActive = false;
 
@@ -69,8 +69,8 @@ namespace JaltaFen.RENNERIXFluidSim
 
         public RenderTarget2D VelRenderTarg = null;
         public RenderTarget2D VelRenderTargNegY = null;
-        public Microsoft.Xna.Framework.Graphics.RenderTarget2D[,] TracerRenderTarget = new RenderTarget2D[2, NUM_TRACER_FRAMES];
-        Microsoft.Xna.Framework.Graphics.RenderTarget2D[,] TracerRenderTarget_Alt = new RenderTarget2D[2, NUM_TRACER_FRAMES];
+        public Microsoft.Xna.Framework.Graphics.RenderTarget2D[,] TracerRenderTarget = new RenderTarget2D[MAX_HUMAN_RACERS, NUM_TRACER_FRAMES];
+        Microsoft.Xna.Framework.Graphics.RenderTarget2D[,] TracerRenderTarget_Alt = new RenderTarget2D[MAX_HUMAN_RACERS, NUM_TRACER_FRAMES];
 
         public ParticleGroup mParticleGroupVortons = new ParticleGroup();
         public PclOpEmit mPclOpEmitVortons = new PclOpEmit();
@@ -279,7 +279,7 @@ namespace JaltaFen.RENNERIXFluidSim
 
                         // A 64x64 rectangle covers every texel of the 64x64 tracer target, so each
                         // tracer gets a new position from the reset shader.
-                        Game.MenuMan.FontSpriteBatch.Draw(randomTexture, new Xna.Rectangle(0, 0, 64, 64), Xna.Color.White);
+                        Game.MenuMan.FontSpriteBatch.Draw(randomTexture, new Xna.Rectangle(0, 0, TRACER_RT_WIDTH, TRACER_RT_HEIGHT), Xna.Color.White);
                         Game.MenuMan.FontSpriteBatch.End();
                     }
                 }
@@ -317,7 +317,7 @@ namespace JaltaFen.RENNERIXFluidSim
                         Game.MenuMan.FontSpriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Opaque, SamplerState.PointClamp, DepthStencilState.Default, RasterizerState.CullNone, TracerEffect);
                         TracerEffect.CurrentTechnique.Passes[0].Apply();
 
-                        Game.MenuMan.FontSpriteBatch.Draw(thisFrame, new Xna.Rectangle(0, 0, 64, 64), Microsoft.Xna.Framework.Color.White);
+                        Game.MenuMan.FontSpriteBatch.Draw(thisFrame, new Xna.Rectangle(0, 0, TRACER_RT_WIDTH, TRACER_RT_HEIGHT), Microsoft.Xna.Framework.Color.White);
                         Game.MenuMan.FontSpriteBatch.End();
                     }
                 }
@@ -1318,7 +1318,7 @@ namespace JaltaFen.RENNERIXFluidSim
                             }
                         }
 
-                        for (int j = 0; j < 3; j++)
+                        for (int j = 0; j < ScreenRot.Length; j++)
                         {
                             Vector3 v3 = new Vector3(vUp.Length() * 0.5f, 200.0f, 200.0f);
                             Microsoft.Xna.Framework.Matrix MatScreen = Microsoft.Xna.Framework.Matrix.CreateScale(v3.X, v3.Y * g_CheckPointScale, v3.Z * g_CheckPointScale);
@@ -1522,7 +1522,7 @@ namespace JaltaFen.RENNERIXFluidSim
                     {
                         X = 0;
                     }
-                    else if (X >= VelRenderTargetWidth - 16)
+                    else if (X >= VelRenderTargetWidth - NUM_VEL_READS)
                     {
                         // Near the far edge the window is pinned so its 16 texels stay inside the
                         // 512-wide target; for example X becomes 512 - 1 - 16 = 495.
@@ -1532,7 +1532,7 @@ namespace JaltaFen.RENNERIXFluidSim
                     {
                         Y = 0;
                     }
-                    else if (Y >= VelRenderTargetHeight - 16)
+                    else if (Y >= VelRenderTargetHeight - NUM_VEL_READS)
                     {
                         Y = (int)VelRenderTargetHeight - 1 - NUM_VEL_READS;
                     }
@@ -1542,7 +1542,7 @@ namespace JaltaFen.RENNERIXFluidSim
                     // changing NUM_VEL_READS needs this size changed too.
                     Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4[] HalfData = new Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4[256];
 
-                    VelRenderTarg.GetData<Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4>(0, src, HalfData, 0, 256);
+                    VelRenderTarg.GetData<Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4>(0, src, HalfData, 0, HalfData.Length);
                     // Offset of the window's top-left texel in the row-major LastKnownVel array,
                     // which has the same 512x512 layout as the render target.
                     int YOff = (int)(Y * VelRenderTargetWidth + X);
@@ -1560,7 +1560,7 @@ namespace JaltaFen.RENNERIXFluidSim
                         }
                     }
 
-                    VelRenderTargNegY.GetData<Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4>(0, src, HalfData, 0, 256);
+                    VelRenderTargNegY.GetData<Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4>(0, src, HalfData, 0, HalfData.Length);
                     for (int ii = 0; ii < NUM_VEL_READS; ii++)
                     {
                         for (int jj = 0; jj < NUM_VEL_READS; jj++)
@@ -1801,7 +1801,7 @@ namespace JaltaFen.RENNERIXFluidSim
 
             // Two sets are always made, matching MAX_HUMAN_RACERS, which is the most that
             // NumLocalHumanPlayers returns.
-            for (int player = 0; player < 2; player++)
+            for (int player = 0; player < MAX_HUMAN_RACERS; player++)
             {
                 for (int frame = 0; frame < NUM_TRACER_FRAMES; frame++)
                 {
@@ -1919,29 +1919,29 @@ namespace JaltaFen.RENNERIXFluidSim
 
             int version;
             version = BR.ReadInt32();
-            if (version != BUIDING_FILE_VERSION)
+            if (version != BUILDING_FILE_VERSION)
             {
                 BR.Close();
                 return false;
             }
-            int TreeCount;
-            TreeCount = BR.ReadInt32();
-            int[] TreeValInF = new int[TreeCount];
-            int[] LampVal = new int[TreeCount];
+            int ChunkCount;
+            ChunkCount = BR.ReadInt32();
+            int[] TreeValInF = new int[ChunkCount];
+            int[] LampVal = new int[ChunkCount];
 
             // The chunk count comes right after the version; a file made with a different chunk
             // layout cannot be used.
-            if (TreeCount != NumVB)
+            if (ChunkCount != NumVB)
             {
                 BR.Close();
                 S.Close();
                 return false;
             }
-            for (int i = 0; i < TreeCount; i++)
+            for (int i = 0; i < ChunkCount; i++)
             {
                 TreeValInF[i] = BR.ReadInt32();
             }
-            for (int i = 0; i < TreeCount; i++)
+            for (int i = 0; i < ChunkCount; i++)
             {
                 LampVal[i] = BR.ReadInt32();
             }
@@ -2131,7 +2131,7 @@ namespace JaltaFen.RENNERIXFluidSim
             BinaryWriter BW;
             S = File.Create(FN);
             BW = new BinaryWriter(S);
-            BW.Write(BUIDING_FILE_VERSION);
+            BW.Write(BUILDING_FILE_VERSION);
             BW.Write(NumVB);
             for (int i = 0; i < NumVB; i++)
             {
@@ -2510,7 +2510,7 @@ namespace JaltaFen.RENNERIXFluidSim
                                 {
                                     continue;
                                 }
-                                float him = RoofLevel(V, BuildingTex, ref colorData, out pt);
+                                float RoofHt = RoofLevel(V, BuildingTex, ref colorData, out pt);
 
                                 // Walls reach 8 units below zero so their bottoms stay hidden
                                 // under the water and terrain.
@@ -2522,7 +2522,7 @@ namespace JaltaFen.RENNERIXFluidSim
                                     Vector3 First = new Microsoft.Xna.Framework.Vector3(V[k], 0.0f);
                                     First.Z = fBottom;
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4].Position = First;
-                                    First.Z = him;
+                                    First.Z = RoofHt;
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4 + 1].Position = First;
 
                                     Vector3 Second;
@@ -2536,7 +2536,7 @@ namespace JaltaFen.RENNERIXFluidSim
                                     }
                                     Second.Z = fBottom;
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4 + 2].Position = Second;
-                                    Second.Z = him;
+                                    Second.Z = RoofHt;
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4 + 3].Position = Second;
                                     Vector3 line1 = Second - First;
 
@@ -2576,9 +2576,9 @@ namespace JaltaFen.RENNERIXFluidSim
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4].TextureCoordinate = new Microsoft.Xna.Framework.Vector2(TCstart, 0.0f);
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4 + 1].TextureCoordinate = new Microsoft.Xna.Framework.Vector2(TCstart, 1.0f);
 
-                                    Vector3 Temp = Second - First;
-                                    Temp.Z = 0.0f;
-                                    float Mag = Temp.Length();
+                                    Vector3 EdgeXY = Second - First;
+                                    EdgeXY.Z = 0.0f;
+                                    float Mag = EdgeXY.Length();
                                     TCstart += (Mag / 16.0f);
                                     TCstart = Second.Length() / 32.0f;
                                     VertData[ZIndex][curOfV[ZIndex] + k * 4 + 2].TextureCoordinate = new Microsoft.Xna.Framework.Vector2(TCstart, 0.0f);
@@ -2765,7 +2765,7 @@ namespace JaltaFen.RENNERIXFluidSim
 
             int version;
             version = BR.ReadInt32();
-            if (version != BUIDING_FILE_VERSION)
+            if (version != BUILDING_FILE_VERSION)
             {
                 BR.Close();
                 return false;

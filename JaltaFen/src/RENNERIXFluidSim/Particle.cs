@@ -13,7 +13,7 @@ namespace JaltaFen.RENNERIXFluidSim
         public Vector3 mOrientation = Vector3.Zero;//Angular position of particle
         public Vector3 mAngularVelocity = Vector3.Zero;//Angular velocity of particle
 
-        const float FourPi = 4f * 3.14159265358979312f;
+        const float FourPi = 4f * Pi;
         const float OneOverFourPi = 0.0795774623523273f;//1/(4pi)
         const float FourPiOver3 = 4.18879010060272f;//4pi/3
         const float TwoThirds = 2f / 3f;
@@ -47,16 +47,15 @@ namespace JaltaFen.RENNERIXFluidSim
         public void AccumulateVelocity(ref Vector3 vVelocity, Vector3 vPosQuery)
         {
             Vector3 diff = vPosQuery - mPosition;
-            // Despite the name this is the squared radius, (mSize/2)^2, compared against the
-            // squared distance below.
-            float Radius = mSize * mSize * 0.25f;
+            // The squared radius, (mSize/2)^2, compared against the squared distance below.
+            float radius_squared = mSize * mSize * 0.25f;
             // The small offset keeps the inverse square root finite when the query point coincides
             // with the particle.
             float r_mag_squared = diff.LengthSquared() + sAvoidSingularity;
             float inv_mag = 1f / (float)Math.Sqrt(r_mag_squared);
-            if (r_mag_squared < Radius)
+            if (r_mag_squared < radius_squared)
             {
-                vVelocity += (OneThird * Radius * mSize) * Vector3.Cross(this.mAngularVelocity, diff) * (inv_mag / r_mag_squared);
+                vVelocity += (OneThird * radius_squared * mSize) * Vector3.Cross(this.mAngularVelocity, diff) * (inv_mag / r_mag_squared);
             }
             else
             {

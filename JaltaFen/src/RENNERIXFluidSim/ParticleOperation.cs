@@ -86,8 +86,8 @@ namespace JaltaFen.RENNERIXFluidSim
             P.mPosition.X = BodyA.Position.X;
             P.mPosition.Y = BodyA.Position.Y;
             FarseerVortonPhysics.Common.FixedArray2<Vector2> PointArray;
-            Vector2 Norla;
-            C.GetWorldManifold(out Norla, out PointArray);
+            Vector2 Normal;
+            C.GetWorldManifold(out Normal, out PointArray);
             JaltaFen.RENNERIXFluidSim.FluidBodySim.SolveSphereToVorton(P,
                 new Vector3(PointArray[0].X, PointArray[0].Y, Game.GameMan.FluidHeight));
             P.HasHadContact = true;
@@ -110,7 +110,7 @@ namespace JaltaFen.RENNERIXFluidSim
                 // Fractional particles carry over in mRemainder, so low rates still emit over
                 // several frames; longer kill ages lower the rate so about 1024 particles are live
                 // at once.
-                float emitrate = (VS.mRemainder + (flowrate * timeStep * 1024f / Game.GameMan.FluidSim2.mPclOpKillAgeVortons.mAgeMax));
+                float emitrate = (VS.mRemainder + (flowrate * timeStep * FluidBodySim.MAX_VORTONS / Game.GameMan.FluidSim2.mPclOpKillAgeVortons.mAgeMax));
                 int numthismany = (int)emitrate;                
                 VS.mRemainder = emitrate - numthismany;
                 for (int j = 0; j < numthismany; j++)
@@ -124,10 +124,10 @@ namespace JaltaFen.RENNERIXFluidSim
                         vSpawnPoint.Y += (float)(Game.GameMan.LevelRandom.NextDouble() - 0.5) * VS.SpawnRadius;
 
                         //** Check for spawn point contamination
-                        float HeixAtPt = Game.GameMan.FluidSim2.HtAtPt(ref vSpawnPoint);
+                        float HeightAtPt = Game.GameMan.FluidSim2.HtAtPt(ref vSpawnPoint);
                         // Points where the terrain reaches the fluid surface are skipped, and the
                         // emission slot is lost for this frame.
-                        if (HeixAtPt >= Game.GameMan.FluidHeight)
+                        if (HeightAtPt >= Game.GameMan.FluidHeight)
                             continue;
 
                         Particle p = FreeList[0];
@@ -283,23 +283,22 @@ namespace JaltaFen.RENNERIXFluidSim
             // the same index.
             while (itWhile < particles.Count())
             {
-                Particle TemplateParticle = particles[itWhile];
-                TemplateParticle.mLifeLeft -= TimeDelta;
-                float lol = TemplateParticle.mLifeLeft;
+                Particle p = particles[itWhile];
+                p.mLifeLeft -= TimeDelta;
                 // Kept while life is non-negative and the position lies inside the world
                 // rectangle, edges included.
-                if (lol >= 0f && TemplateParticle.mPosition.X >= 0f && TemplateParticle.mPosition.Y >= 0f &&
-                    TemplateParticle.mPosition.X <= Dims.X && TemplateParticle.mPosition.Y <= Dims.Y)
+                if (p.mLifeLeft >= 0f && p.mPosition.X >= 0f && p.mPosition.Y >= 0f &&
+                    p.mPosition.X <= Dims.X && p.mPosition.Y <= Dims.Y)
                 {
                     itWhile++;
                     continue;
                 }
-                if (TemplateParticle.mPhysBody != null)
-                    TemplateParticle.mPhysBody.Enabled = false;
-                particles.Remove(TemplateParticle);
+                if (p.mPhysBody != null)
+                    p.mPhysBody.Enabled = false;
+                particles.Remove(p);
                 // Recycled particles go to the front, so emission reuses the most recently killed
                 // one first.
-                freelist.Insert(0, TemplateParticle);
+                freelist.Insert(0, p);
             }
         }
     }
