@@ -238,7 +238,7 @@ namespace JaltaFen
         /// <summary>
         /// Shields colour, goes from blue to red as damage increases
         /// </summary>
-        private Color ShieldCol = ShieldCols[(int)2];
+        private Color ShieldCol = ShieldCols[2];
         /// <summary>
         /// The velocity of the cameras offset urrently in effect
         /// </summary>
@@ -452,7 +452,7 @@ namespace JaltaFen
             mNameRend = new RenderTarget2D(GameFrame.graphics.GraphicsDevice, Width, Height);//create render target
             // Drawing is redirected into the texture until SetRenderTarget(null) at the end
             // restores the back buffer.
-            GameFrame.graphics.GraphicsDevice.SetRenderTarget((RenderTarget2D)mNameRend);
+            GameFrame.graphics.GraphicsDevice.SetRenderTarget(mNameRend);
             // Local humans get a lighter grey background than remote or computer players, so they
             // stand out on screen.
             if (PadIndex >= 0 && IsLocal)
@@ -468,7 +468,7 @@ namespace JaltaFen
             // gets Sc = 256 / 512 = 0.5.
             if (Measure.X > Width)
             {
-                Sc = ((float)Width) / (float)Measure.X;
+                Sc = ((float)Width) / Measure.X;
                 // After scaling, the drawn width equals the full texture width, so the centring
                 // below gives an X offset of 0.
                 Measure.X = Width;
@@ -700,11 +700,11 @@ namespace JaltaFen
                     // Shield colour bands: armour under 1 uses entry 0, under 2 entry 1, otherwise
                     // entry 2.
                     if (Shp.ArmourLevel < 1)
-                        Shp.ShieldCol = ShieldCols[(int)0];
+                        Shp.ShieldCol = ShieldCols[0];
                     else if (Shp.ArmourLevel < 2)
-                        Shp.ShieldCol = ShieldCols[(int)1];
+                        Shp.ShieldCol = ShieldCols[1];
                     else
-                        Shp.ShieldCol = ShieldCols[(int)2];
+                        Shp.ShieldCol = ShieldCols[2];
                 }
             }
 
@@ -806,17 +806,17 @@ namespace JaltaFen
             {
                 // Goes from 0 at the cut to 1 at the start. With 2 s left it is 0; with 1 s left
                 // it is 0.5.
-                float OldWaitTime = (WaitTimeFinalCutTime - Game.GameMan.WaitTime) / WaitTimeFinalCutTime;
-                if (OldWaitTime < 0)
-                    OldWaitTime = 0;
-                if (OldWaitTime > 1)
-                    OldWaitTime = 1;
+                float CutProgress = (WaitTimeFinalCutTime - Game.GameMan.WaitTime) / WaitTimeFinalCutTime;
+                if (CutProgress < 0)
+                    CutProgress = 0;
+                if (CutProgress > 1)
+                    CutProgress = 1;
                 // Sine ease-in-out: 0 stays 0, 0.5 stays 0.5, 1 stays 1, with flat slopes at both
                 // ends.
-                OldWaitTime = (float)(Math.Sin(((OldWaitTime-0.5f) * Math.PI))+1.0)*0.5f;
+                CutProgress = (float)(Math.Sin(((CutProgress-0.5f) * Math.PI))+1.0)*0.5f;
                 // Height goes from MinCamLevel / 2 to MinCamLevel; speed raises it further through
                 // RenderCamOffset.Z.
-                return (MinCamLevel*0.5f) + (MinCamLevel*0.5f) * OldWaitTime + RenderCamOffset.Z * CamSpeedHeightFactor;
+                return (MinCamLevel*0.5f) + (MinCamLevel*0.5f) * CutProgress + RenderCamOffset.Z * CamSpeedHeightFactor;
             }
 
             return MinCamLevel + RenderCamOffset.Z * CamSpeedHeightFactor;
@@ -858,7 +858,7 @@ namespace JaltaFen
                 {
                     // The fly-by runs while more than WaitTimeFinalCutTime seconds remain. Shots
                     // are picked by time left: 2 to 5 s, 5 to 8.7 s, and above 8.7 s.
-                    float TimeToGo = (float)Game.GameMan.WaitTime;
+                    float TimeToGo = Game.GameMan.WaitTime;
                     if (TimeToGo > WaitTimeFinalCutTime)
                     {
                         // Intro points are given relative to the start line: X across the line, Y
@@ -978,9 +978,9 @@ namespace JaltaFen
         public void Render(GameManager.eRenderPass Pass)
         {
             // Radius around the ship used to cull ships outside the view.
-            const float LightRadius = 30.0f;
+            const float CullRadius = 30.0f;
 
-            BoundingSphere Bounds = new BoundingSphere(new Vector3(RenderPos, Game.GameMan.FluidHeight), LightRadius);
+            BoundingSphere Bounds = new BoundingSphere(new Vector3(RenderPos, Game.GameMan.FluidHeight), CullRadius);
             if (PhysBody != null && g_RenderPlayers)
             {
                 if (GameFrame.GameRenderer.SphereIntersects(ref Bounds))
@@ -1046,8 +1046,7 @@ namespace JaltaFen
                             // the tag itself.
                             NameScale = (float)Math.Sqrt(NameScale);
 
-                            Vector3 BackTrack = Vector3.Transform(Offset * NameScale, Rotate);
-                            ModelMat.Translation += BackTrack;
+                            ModelMat.Translation += Vector3.Transform(Offset * NameScale, Rotate);
                             GameFrame.GameRenderer.RenderSprite(ref ModelMat, mNameRend, GameFrame.GameRenderer.Basic);
                         }
                     }
@@ -1156,9 +1155,9 @@ namespace JaltaFen
             {
                 for (int i = 0; i < Game.GameMan.CurLevelInfo.Bridgepoints.Count; i++)
                 {
-                    LevelEditor.BridgePoint CheckPoint = Game.GameMan.CurLevelInfo.Bridgepoints[i];
+                    LevelEditor.BridgePoint Bridge = Game.GameMan.CurLevelInfo.Bridgepoints[i];
                     Vector2 intersection=new Vector2();
-                    if (Intersects(OldPos, Pos, new Vector2(CheckPoint.Begin.X, CheckPoint.Begin.Y), new Vector2(CheckPoint.End.X, CheckPoint.End.Y), out intersection))
+                    if (Intersects(OldPos, Pos, new Vector2(Bridge.Begin.X, Bridge.Begin.Y), new Vector2(Bridge.End.X, Bridge.End.Y), out intersection))
                     {
                         // The bridge sound shares the impact cue, so it does not cut off a crash
                         // that is still playing.
@@ -1366,7 +1365,7 @@ namespace JaltaFen
         private float SmokeZVel = 20;
         private float SmokePFactor = 0.1f;
         private float FirePFactor = 0.9f;
-        private float SMokeZOff = 1;
+        private float SmokeZOff = 1;
 
         private float SideVelFac = 1.6f;
         private float SideVelZFac = 0.5f;
@@ -1695,11 +1694,11 @@ namespace JaltaFen
                                 // Chance of taking a branch is 0.5 × (main length / branch
                                 // length)² × AI_TurnMod. Example: a branch 25% longer with TurnMod
                                 // 1 gives 0.5 × 0.64 = 0.32.
-                                float Propping = P.MainPathLength / P.PathLength;
+                                float BranchWeight = P.MainPathLength / P.PathLength;
 
-                                Propping *= Propping;
-                                Propping *= AI_Driver.AI_TurnMod;
-                                if (Game.GameMan.LevelRandom.NextDouble() < 0.5 * Propping)
+                                BranchWeight *= BranchWeight;
+                                BranchWeight *= AI_Driver.AI_TurnMod;
+                                if (Game.GameMan.LevelRandom.NextDouble() < 0.5 * BranchWeight)
                                 {
                                     AI_CurPath = P;
                                     // Branch paths are indexed from their own first point, so the
@@ -2009,14 +2008,14 @@ namespace JaltaFen
             // the raw direction is used.
             if (Dotty > 0)
             {
-                Vector3 Par = new Vector3(-V.Y, V.X, 0);
+                Vector3 Perp = new Vector3(-V.Y, V.X, 0);
                 // Reflects the velocity W about the aim direction V: the perpendicular part flips
                 // sign and the part along V is kept.
-                Vector3 Perp = W - (2 * Par) * (Vector3.Dot(Par, W));
+                Vector3 Reflected = W - (2 * Perp) * (Vector3.Dot(Perp, W));
                 // Bending grows with the dot product; at dot 1 and factor 0.5 the result is
                 // halfway between the aim and the reflection.
                 float OverSteer = AI_Driver.AI_OverSteerFactor * Dotty;//50%
-                Vector3 Final = (1 - OverSteer) * V + OverSteer * Perp;
+                Vector3 Final = (1 - OverSteer) * V + OverSteer * Reflected;
                 StickDir.X = Final.X;
                 StickDir.Y = Final.Y;
             }
@@ -2177,21 +2176,21 @@ namespace JaltaFen
                     else if (IsLocal && PlayerRaceState == GameManager.eGameState.PostGame)
                     {
                         //check for wait timer
-                        float Ref = Game.GameMan.RaceWaitTimer;
+                        float PrevWaitTimer = Game.GameMan.RaceWaitTimer;
                         // Counts how long this finished local player has waited. The timeout is
                         // sent once, on the frame the timer crosses 15 s (sprint) or 30 s
                         // (circuit).
                         Game.GameMan.RaceWaitTimer += Game.GameMan.ElapsedGameTime();
                         if (Game.GameMan.GameType == GameManager.eGameType.eSprint)
                         {
-                            if (Ref < 15 && Game.GameMan.RaceWaitTimer >= 15)
+                            if (PrevWaitTimer < 15 && Game.GameMan.RaceWaitTimer >= 15)
                             {
                                 Game.GameMan.GameNet.SendClientRaceTimeOut();
                             }
                         }
                         else
                         {
-                            if (Ref < 30 && Game.GameMan.RaceWaitTimer >= 30)
+                            if (PrevWaitTimer < 30 && Game.GameMan.RaceWaitTimer >= 30)
                             {
                                 Game.GameMan.GameNet.SendClientRaceTimeOut();
                             }
@@ -2240,11 +2239,10 @@ namespace JaltaFen
                     if (BoostLevel > 3)
                         BoostLevel = 3;
                 }
-                Vector2 Speedel = PhysBody.LinearVelocity;
                 
                 // Speed is capped at 500. The position is set to one 30th of a second of travel at
                 // that speed from the last Pos.
-                if (Speedel.LengthSquared() > 500.0f * 500.0f)
+                if (PhysBody.LinearVelocity.LengthSquared() > 500.0f * 500.0f)
                 {
                     Vector2 Norms = PhysBody.LinearVelocity;
                     FrameworkGameManager.SafeNormalize(ref Norms);
@@ -2405,7 +2403,7 @@ namespace JaltaFen
 
             FlowForceApplied = FluidForceApplied = Game.GameMan.FluidSim2.SampleFluidFlow(ref SampPos);
 
-            Vector2 TrustedPoint = Ship.ForcePt;
+            Vector2 ThrustPoint = Ship.ForcePt;
 
             float BoostVel = 0;
             if (Game.GameMan.GameState == GameManager.eGameState.InProgress)
@@ -2465,17 +2463,17 @@ namespace JaltaFen
             BoostUsed = BoostVel;
             // The push point on the hull is turned with the ship and moved to its world position.
             // Pushing off-centre makes the ship turn.
-            Vector2.Transform(ref TrustedPoint, ref BackTrack, out TrustedPoint);
-            TrustedPoint += Pos;
+            Vector2.Transform(ref ThrustPoint, ref BackTrack, out ThrustPoint);
+            ThrustPoint += Pos;
 
-            PhysBody.ApplyForce(ref Forceness, ref TrustedPoint);
+            PhysBody.ApplyForce(ref Forceness, ref ThrustPoint);
 
             ApplyPlayerAngVel(ref Dir);
             Vector3 FlowForceAppliedShip = FlowForceApplied;
             FrameworkGameManager.SafeNormalize(ref FlowForceAppliedShip);
             // Flow along the ship's side axis counts up to twice as strongly as flow along the
             // nose.
-            float FSAl=(float)Math.Abs(Vector3.Dot(ShipDir,FlowForceAppliedShip));
+            float FSAl=Math.Abs(Vector3.Dot(ShipDir,FlowForceAppliedShip));
             Forceness.X = (1 + FSAl*1) * FlowForceApplied.X * FluidForceFactor;
             Forceness.Y = (1 + FSAl*1) * FlowForceApplied.Y * FluidForceFactor;
             PhysBody.ApplyForce(ref Forceness);
@@ -2600,7 +2598,7 @@ namespace JaltaFen
             {
                 // Circuit with 3 laps and 4 checkpoints, lap 2 at checkpoint 1: 1/3 + 1/4/3 =
                 // 0.417, and each segment is worth 1/12.
-                float Base = (float)(LapNumber - 1.0f) / Game.GameMan.CurLevelInfo.NumLaps + (float)(CurCheckPoint) / (float)Game.GameMan.CurLevelInfo.Checkpoints.Count / (float)Game.GameMan.CurLevelInfo.NumLaps;
+                float Base = (LapNumber - 1.0f) / Game.GameMan.CurLevelInfo.NumLaps + (float)(CurCheckPoint) / (float)Game.GameMan.CurLevelInfo.Checkpoints.Count / (float)Game.GameMan.CurLevelInfo.NumLaps;
                 float Fraction = 1.0f / (float)Game.GameMan.CurLevelInfo.Checkpoints.Count / (float)Game.GameMan.CurLevelInfo.NumLaps;
 
                 int NextPoint = CurCheckPoint + 1;
@@ -2658,13 +2656,13 @@ namespace JaltaFen
                 SmokeDiff *= SmokeDiff;
                 float SmokeRate=SmokeDiff * 64;
                 SmokeEmitter.timeBetweenParticles = 1.0f / (SmokeRate);
-                SmokeEmitter.Update(GameFrame.CurrentGameTime, new Vector3(Pos.X, Pos.Y, Pos.Z + SMokeZOff), new Vector3(SmokePFactor * Vel.X, SmokePFactor * Vel.Y, SmokeZVel));
+                SmokeEmitter.Update(GameFrame.CurrentGameTime, new Vector3(Pos.X, Pos.Y, Pos.Z + SmokeZOff), new Vector3(SmokePFactor * Vel.X, SmokePFactor * Vel.Y, SmokeZVel));
                 if (ArmourLevel < 1)
                 {
                     // Fire below 1 armour: at 0 it reaches 256 per second.
                     float FireRate = (1-ArmourLevel)*256;
                     FireEmitter.timeBetweenParticles = 1.0f / (FireRate);
-                    FireEmitter.Update(GameFrame.CurrentGameTime, new Vector3(Pos.X, Pos.Y, Pos.Z + SMokeZOff), new Vector3(FirePFactor * Vel.X, FirePFactor * Vel.Y, FireZVel));
+                    FireEmitter.Update(GameFrame.CurrentGameTime, new Vector3(Pos.X, Pos.Y, Pos.Z + SmokeZOff), new Vector3(FirePFactor * Vel.X, FirePFactor * Vel.Y, FireZVel));
                 }
             }
              float VelRat = Vel.Length();
@@ -2730,7 +2728,7 @@ namespace JaltaFen
             Pos.X -= RightWards.X * Ship.ShipLength;
             Pos.Y -= RightWards.Y * Ship.ShipLength;
 
-            float Ref = -0.1f;
+            float TrailFactor = -0.1f;
             if (BoostUsed > 0)
             {
                 PartEmitters[3].timeBetweenParticles = 0.5f / (300 * Ship.BoostEffectiveness);
@@ -2752,7 +2750,7 @@ namespace JaltaFen
 
             // Wake particles drift with the fluid flow and trail a little behind the ship (-0.1 ×
             // velocity).
-            Vector3 Dir = new Vector3(FluidForceApplied.X * FluVelFactor + Vel.X * Ref, FluidForceApplied.Y * FluVelFactor + Vel.Y * Ref, 0);
+            Vector3 Dir = new Vector3(FluidForceApplied.X * FluVelFactor + Vel.X * TrailFactor, FluidForceApplied.Y * FluVelFactor + Vel.Y * TrailFactor, 0);
             
             PartEmitters[0].Update(GameFrame.CurrentGameTime, Pos, Dir);//middle, for event big splooshes
             Vector3 BoostDir = new Vector3(-RightWards.X+Ups.X*0.6f, -RightWards.Y + Ups.Y * 0.6f, 0) * Ship.BoostEffectiveness;
