@@ -64,7 +64,7 @@ namespace JaltaFen
         public uint lastfullstatesendtimestamp = 0;
         public uint lastpartstatesendtimestamp = 0;
 
-        public uint[] LastClientStateReceivedTimestamp = new uint[4];
+        public uint[] LastClientStateReceivedTimestamp = new uint[MaxPlayers];
 
         public bool[] ReadyToStartGame = new bool[MaxPlayers];
 
@@ -685,8 +685,8 @@ namespace JaltaFen
 
         private void GetPosFromInt(uint PosValue, ref Vector2 Pos)
         {
-            uint pos1 = (uint)((PosValue & 0xffff0000) >> 16);
-            uint pos2 = (uint)(PosValue & 0x0000ffff);
+            uint pos1 = (PosValue & 0xffff0000) >> 16;
+            uint pos2 = PosValue & 0x0000ffff;
 
             float p1 = (float)pos1 / 65535.0f;
             float p2 = (float)pos2 / 65535.0f;
@@ -1110,7 +1110,7 @@ namespace JaltaFen
                 return;
 
             // Update our locally controlled gamers with their latest input data.
-            bool bSuccess = false;
+            bool bFailed = false;
             try
             {
                 // Run the sessions update loop.
@@ -1122,9 +1122,9 @@ namespace JaltaFen
             catch (Exception)
             {
                 ++ExceptionCount;
-                bSuccess = true;
+                bFailed = true;
             }
-            if (bSuccess)
+            if (bFailed)
             {
                 if (ExceptionCount > 5)
                 {
@@ -1276,8 +1276,7 @@ namespace JaltaFen
                                     latency = TimeSpan.FromMilliseconds(0);
                                 }
 
-                                TimeSpan tickpart = sender.RoundtripTime;
-                                TimeSpan tick = TimeSpan.FromTicks(tickpart.Ticks);
+                                TimeSpan tick = TimeSpan.FromTicks(sender.RoundtripTime.Ticks);
 
                                 for (int pIndex = 0; pIndex < Game.GameMan.Players.Count; ++pIndex)
                                 {

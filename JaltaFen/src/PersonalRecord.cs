@@ -421,8 +421,7 @@ namespace JaltaFen
 
                 foreach (float Thistime in P.CurRaceCheckPointTimes)
                 {
-                   float thistime = (float)Thistime;
-                   CheckPoint.CheckPointTimes.Add(thistime);
+                   CheckPoint.CheckPointTimes.Add(Thistime);
                 }
             }
 
