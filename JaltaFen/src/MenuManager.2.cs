@@ -614,7 +614,7 @@ namespace JaltaFen
                 else
                 {
 
-                    for (int j = 0; j < 4; j++)
+                    for (int j = 0; j < GameFrame.CurrentPadState.Length; j++)
                     {
                         // Stick dead zone of 0.3; pushing up (positive Y) scrolls backwards, at 3
                         // units per second at full tilt.
@@ -843,7 +843,7 @@ namespace JaltaFen
         public bool AllPlayersIn()
         {
             bool foundone = false;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MenuPlayers.Length; i++)
             {
                 if (Game.GameMan.IsInGame(i))
                 {
@@ -874,7 +874,7 @@ namespace JaltaFen
                         cnt++;
                     }
                 }
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < MenuPlayers.Length; i++)
                 {
                     if (Input.SelectPressed(i))
                     {
@@ -890,9 +890,9 @@ namespace JaltaFen
                             {
                                 // Profile names use a 0-based pad index, while game slots here run
                                 // 0 to 4.
-                                string s = GetNameForPadIndexNull(i - 1);
+                                string PlayerName = GetNameForPadIndexNull(i - 1);
                                 Game.GameMan.PRecord2.Clear();
-                                Game.GameMan.PRecord2.LoadPR(false, s);
+                                Game.GameMan.PRecord2.LoadPR(false, PlayerName);
                                 Game.GameMan.JoinGame(i);
                                 MenuPlayers[i].MoveForward();
                                 cnt++;
@@ -939,7 +939,7 @@ namespace JaltaFen
                 // menu returns to game choice.
                 if (All_OrMainPlayerOUT())
                 {
-                    for (int i = 0; i < 5; i++)
+                    for (int i = 0; i < MenuPlayers.Length; i++)
                     {
                         if (i != SelectedPadIndex && Game.GameMan.IsInGame(i))
                         {

@@ -25,17 +25,17 @@ namespace JaltaFen
                 "Gfx/LevelsExtra/Race_Map1MiniMap", "Gfx/LevelsExtra/Race_Map1Normals", 16);
                         RaceInfo TestRaceRaceInfo2 = new RaceInfo(RACEIDS.RACE_LAGUNA, "Race_Map2", "Gfx/LevelsExtra/Race_Map2",
                 "Gfx/LevelsExtra/Race_Map2MiniMap", "Gfx/LevelsExtra/Race_Map2Normals", 16);
-            RaceInfo TestRaceRaceInfoSprint3 = new RaceInfo(RACEIDS.RACE_PIPELINE, "Race_Map3", "Gfx/LevelsExtra/Race_Map3", 
+            RaceInfo TestRaceRaceInfoRace3 = new RaceInfo(RACEIDS.RACE_PIPELINE, "Race_Map3", "Gfx/LevelsExtra/Race_Map3", 
                 "Gfx/LevelsExtra/Race_Map3MiniMap", "Gfx/LevelsExtra/Race_Map3Normals", 16);
             RaceInfo TestRaceRaceInfoRace4 = new RaceInfo(RACEIDS.RACE_FORMULA, "Race_Map4", "Gfx/LevelsExtra/Race_Map4",
                 "Gfx/LevelsExtra/Race_Map4MiniMap", "Gfx/LevelsExtra/Race_Map4Normals", 16);
-            RaceInfo TestRaceRaceInfoRace8 = new RaceInfo(RACEIDS.RACE_TURBULENCE, "Sprint_Map8", "Gfx/LevelsExtra/Sprint_Map8",
+            RaceInfo TestRaceRaceInfoSprint8 = new RaceInfo(RACEIDS.RACE_TURBULENCE, "Sprint_Map8", "Gfx/LevelsExtra/Sprint_Map8",
                 "Gfx/LevelsExtra/Sprint_Map8MiniMap", "Gfx/LevelsExtra/Sprint_Map8Normals", 16);
             RaceInfo TestRaceRaceInfoRace6 = new RaceInfo(RACEIDS.RACE_LOST, "Race_Map6", "Gfx/LevelsExtra/Race_Map6",
                 "Gfx/LevelsExtra/Race_Map6MiniMap", "Gfx/LevelsExtra/Race_Map6Normals", 16);
             RaceInfo TestRaceRaceInfoRace7 = new RaceInfo(RACEIDS.RACE_MANHATTAN, "Race_Map7", "Gfx/LevelsExtra/Race_Map7",
                 "Gfx/LevelsExtra/Race_Map7MiniMap", "Gfx/LevelsExtra/Race_Map7Normals", 16);
-            RaceInfo TestRaceRaceInfoSprint8 = new RaceInfo(RACEIDS.RACE_DUST, "Race_Map8", "Gfx/LevelsExtra/Race_Map8",
+            RaceInfo TestRaceRaceInfoRace8 = new RaceInfo(RACEIDS.RACE_DUST, "Race_Map8", "Gfx/LevelsExtra/Race_Map8",
                 "Gfx/LevelsExtra/Race_Map8MiniMap", "Gfx/LevelsExtra/Race_Map8Normals", 16);
 
                         RaceInfo TestRaceRaceInfoSprint1 = new RaceInfo(RACEIDS.RACE_DUNE, "Sprint_Map1", "Gfx/LevelsExtra/Sprint_Map1",
@@ -68,12 +68,12 @@ namespace JaltaFen
             // Add all of the race infos to array
             RaceInfos.Add(TestRaceRaceInfo);
             RaceInfos.Add(TestRaceRaceInfo2);
-            RaceInfos.Add(TestRaceRaceInfoSprint3);
+            RaceInfos.Add(TestRaceRaceInfoRace3);
             RaceInfos.Add(TestRaceRaceInfoRace4);
-            RaceInfos.Add(TestRaceRaceInfoRace8);
+            RaceInfos.Add(TestRaceRaceInfoSprint8);
             RaceInfos.Add(TestRaceRaceInfoRace6);
             RaceInfos.Add(TestRaceRaceInfoRace7);
-            RaceInfos.Add(TestRaceRaceInfoSprint8);
+            RaceInfos.Add(TestRaceRaceInfoRace8);
             RaceInfos.Add(TestRaceRaceInfoSprint1);
             RaceInfos.Add(TestRaceRaceInfoSprint2);
             RaceInfos.Add(TestRaceRaceInfoSprint4);
@@ -97,16 +97,16 @@ namespace JaltaFen
             ListofTiers[0].addRace(TestRaceRaceInfoSprint9);
             ListofTiers[0].addRace(TestRaceRaceInfo);
             ListofTiers[0].addRace(TestRaceRaceInfoRace5);
-            ListofTiers[0].addRace(TestRaceRaceInfoSprint8);
+            ListofTiers[0].addRace(TestRaceRaceInfoRace8);
 
-            ListofTiers[1].addRace(TestRaceRaceInfoSprint3);
+            ListofTiers[1].addRace(TestRaceRaceInfoRace3);
             ListofTiers[1].addRace(TestRaceRaceInfoSprint4);
             ListofTiers[1].addRace(TestRaceRaceInfoRace4);
             ListofTiers[1].addRace(TestRaceRaceInfoRace10);
             ListofTiers[1].addRace(TestRaceRaceInfoSprint2);
 
             ListofTiers[2].addRace(TestRaceRaceInfoRace6);
-            ListofTiers[2].addRace(TestRaceRaceInfoRace8);
+            ListofTiers[2].addRace(TestRaceRaceInfoSprint8);
             ListofTiers[2].addRace(TestRaceRaceInfoRace14);
             ListofTiers[2].addRace(TestRaceRaceInfo2);
 
@@ -174,7 +174,7 @@ namespace JaltaFen
 
             if (ShouldAcceptInput())
             {
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < GameFrame.CurrentPadState.Length; i++)
                 {
                     if (Math.Abs(GameFrame.CurrentPadState[i].ThumbSticks.Left.Y) > 0.3f)
                     {

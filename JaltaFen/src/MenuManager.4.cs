@@ -181,7 +181,7 @@ namespace JaltaFen
                 // Get first pad index that is in game
                 int PadIndex = 0;
                 // Only pads 0 to 4 are scanned; if none is in game, pad 0 is used.
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < MenuPlayers.Length; i++)
                 {
                     if (Game.GameMan.IsInGame(i))
                     {
@@ -314,27 +314,27 @@ namespace JaltaFen
         private void drawStringInRectangle(SpriteFont spriteFont, string text, Vector2 position, float width, float height, Color color, float rotation,
                                Vector2 origin, float scale, SpriteEffects effects, float layerDepth)
         {
-            // These fixed sizes stand in for glyph measurement; CharacterWidth is used as the line
+            // These fixed sizes stand in for glyph measurement; CharacterHeight is used as the line
             // step.
-            float CharacterHeight = 8f;
-            float CharacterWidth = 15;
+            float CharacterWidth = 8f;
+            float CharacterHeight = 15;
             // Lines is the estimated text width divided by the box width, and may be fractional;
             // each drawn chunk holds Length / Lines characters (the whole text when under one
             // line). The loop draws the whole lines; a fractional remainder is one partial line,
             // drawn after the loop.
-            float Lines = CharacterHeight * text.Length / width;
+            float Lines = CharacterWidth * text.Length / width;
             string NewText = text.Substring(0, Math.Min(text.Length, (int)(text.Length / (Lines))));
 
             for (int i = 1; i <= Lines; i++)
             {
-                position.Y += CharacterWidth;
+                position.Y += CharacterHeight;
                 Game.MenuMan.FontSpriteBatch.DrawString(spriteFont, NewText, position, color, rotation, origin, scale, effects, layerDepth);
                 NewText = text.Substring(i * NewText.Length, Math.Min(NewText.Length, text.Length - i * NewText.Length));
 
             }
             if (Lines != (int)(Lines))
             {
-                position.Y += CharacterWidth;
+                position.Y += CharacterHeight;
                 Game.MenuMan.FontSpriteBatch.DrawString(spriteFont, NewText, position, color, rotation, origin, scale, effects, layerDepth);
             }
         }
@@ -370,7 +370,7 @@ namespace JaltaFen
             Color ActiveTextColour = Game.MenuMan.HeadColour;
             // Selects Tier to be colored
             Color TierTextColour;
-            int LineTierStart2 = Game.MenuMan.MenuText.LineSpacing;
+            int TextLineSpacing = Game.MenuMan.MenuText.LineSpacing;
 
             // The record is reloaded before the tiers are drawn, so lock state and completion come
             // from the current player.
@@ -397,12 +397,12 @@ namespace JaltaFen
                 if (ListofTiers[i].mIsLocked)
                 {
                     FontSpriteBatch.DrawString(Game.MenuMan.MenuText, "Locked", new Vector2(LeftRect.X + 15, LeftRect.Y), TierTextColour, 0.0f, Vector2.Zero, 0.5f, SpriteEffects.None, 0f);
-                    LeftRect.Y += (int)(LineTierStart2 * 0.5f);
+                    LeftRect.Y += (int)(TextLineSpacing * 0.5f);
                 }
                 else
                 {
                     FontSpriteBatch.DrawString(Game.MenuMan.MenuText, ListofTiers[i].getCompleteness() + "% completed", new Vector2(LeftRect.X + 15, LeftRect.Y), TierTextColour, 0.0f, Vector2.Zero, 0.5f, SpriteEffects.None, 0f);
-                    LeftRect.Y += (int)(LineTierStart2 * 0.5f);
+                    LeftRect.Y += (int)(TextLineSpacing * 0.5f);
                 }
             }
         }

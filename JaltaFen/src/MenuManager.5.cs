@@ -86,7 +86,7 @@ namespace JaltaFen
                 // The fraction goes negative while the screen is closing, so its magnitude is
                 // used. Raising it to the tenth power keeps the strip nearly shut until the
                 // fraction is close to 1. Example: 0.9 gives about 0.35 of the full height.
-                Frac = (float)Math.Abs(Frac);
+                Frac = Math.Abs(Frac);
                 Frac = (float)Math.Pow(Frac, 10);
 
                 FontSpriteBatch.Begin();
@@ -117,7 +117,7 @@ namespace JaltaFen
                 float Frac = MenuScreenTransitionFrac;
                 // Same collapse curve as the small screen: the magnitude raised to the tenth
                 // power, so 0.5 leaves about 0.001 of the full height.
-                Frac = (float)Math.Abs(Frac);
+                Frac = Math.Abs(Frac);
                 Frac = (float)Math.Pow(Frac, 10);
 
                 FontSpriteBatch.Begin();
@@ -472,10 +472,10 @@ namespace JaltaFen
                     // "1:23.45".
                     int MS = (int)((LapTime) - (Minutes * 60 * 1000) - (Seconds * 1000)) / 10;
 
-                    string ms = Minutes.ToString() + ":" + Seconds.ToString().PadLeft(2, '0') + ".";
-                    ms += MS.ToString().PadLeft(2, '0');
+                    string TimeText = Minutes.ToString() + ":" + Seconds.ToString().PadLeft(2, '0') + ".";
+                    TimeText += MS.ToString().PadLeft(2, '0');
 
-                    FontSpriteBatch.DrawString(Game.MenuMan.MenuText, ms, Anch,
+                    FontSpriteBatch.DrawString(Game.MenuMan.MenuText, TimeText, Anch,
                         c, 0, Vector2.Zero, 1.0f, SpriteEffects.None, 0);
 
                     //difference in time
@@ -490,14 +490,14 @@ namespace JaltaFen
                         Seconds = (int)((LapTime) / (1000)) - Minutes * 60;
                         MS = (int)((LapTime) - (Minutes * 60 * 1000) - (Seconds * 1000)) / 10;
                         if (Minutes > 0)
-                            ms = "+" + Minutes.ToString() + ":" + Seconds.ToString().PadLeft(2, '0') + ".";
+                            TimeText = "+" + Minutes.ToString() + ":" + Seconds.ToString().PadLeft(2, '0') + ".";
                         else
                         {
-                            ms = "+" + Seconds.ToString() + ".";
+                            TimeText = "+" + Seconds.ToString() + ".";
                         }
-                        ms += MS.ToString().PadLeft(2, '0');
+                        TimeText += MS.ToString().PadLeft(2, '0');
 
-                        FontSpriteBatch.DrawString(Game.MenuMan.MenuText, ms, Anch,
+                        FontSpriteBatch.DrawString(Game.MenuMan.MenuText, TimeText, Anch,
                             c, 0, Vector2.Zero, 1.0f, SpriteEffects.None, 0);
                     }
                     else
@@ -836,8 +836,8 @@ namespace JaltaFen
             double t = GameFrame.CurrentGameTime.TotalGameTime.TotalSeconds;
             // Adds 0 to 3 extra dots based on the fractional second, giving a dot cycle that
             // repeats every second.
-            int separate = (int)(4 * (t - (int)t));
-            for (int i = 0; i < separate; i++)
+            int ExtraDots = (int)(4 * (t - (int)t));
+            for (int i = 0; i < ExtraDots; i++)
                 PeriodString += ".";
 
             FontSpriteBatch.DrawString(MenuText, "Joining Server" + PeriodString, Anchor,

@@ -271,11 +271,7 @@ namespace JaltaFen
             InGameMenu.Items.Add(new MenuItem("Resume", new UpdateMenuFunc(ResumeGame), null));
             InGameMenu.Items.Add(new MenuItem("Options", new UpdateMenuFunc(InGameShowOptions), null));
 
-            // Kept in a local before adding, so this item can still be reached by reference after
-            // it joins the list.
-            MenuItem tempItem = new MenuItem("Restart Race", new UpdateMenuFunc(RestartRace), null);
-           
-            InGameMenu.Items.Add(tempItem);
+            InGameMenu.Items.Add(new MenuItem("Restart Race", new UpdateMenuFunc(RestartRace), null));
             InGameMenu.Items.Add(new MenuItem("Quit", new UpdateMenuFunc(QuitSelected), null));
             // set the render function
             InGameMenu.mUpdateFunc = new MenuScreen.UpdateScreenFunc(InGameMenuUpdate);

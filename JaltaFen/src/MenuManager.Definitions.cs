@@ -424,7 +424,7 @@ namespace JaltaFen
         Vector2 P1TimePlace = new Vector2(50, 415);
         Vector2 P2TimePlace = new Vector2(50, 435);
         int LightOffset = 4;
-        int ArrowOFfset = 40;
+        int ArrowOffset = 40;
         int ArrowOff2 = 55;
 
         // Lobby.
@@ -432,9 +432,9 @@ namespace JaltaFen
         Vector2 InviteButtonLoc = new Vector2(50, 15);
         Vector2 InvitePos = new Vector2(95, 20);
         Vector2 LobbyRecordPlace = new Vector2(50, 90);
-        float LobbyMayOffsetY = 40;
+        float LobbyMapOffsetY = 40;
         int MPLightOffset = 4;
-        int MPArrowOFfset = 45;
+        int MPArrowOffset = 45;
         int MPArrowOff2 = 50;
 
         // Results screen (1280x720).

@@ -89,10 +89,10 @@ namespace JaltaFen
                             }
                         }
 
-                        GamePadButtons GetButtons = GameFrame.CurrentPadState[i].Buttons;
+                        GamePadButtons PadButtons = GameFrame.CurrentPadState[i].Buttons;
                         // The previous pad state is compared, so holding X shows the invite guide
                         // only once, on the press edge.
-                        if (GetButtons.X == ButtonState.Pressed)
+                        if (PadButtons.X == ButtonState.Pressed)
                         {
                             if (GameFrame.LastPadState[i].Buttons.X != ButtonState.Pressed)
                             {
@@ -108,16 +108,16 @@ namespace JaltaFen
                         if (Game.MenuMan.GameStartCountUpCounter <= 0)
                         {
                             // Race stuff
-                            int Dpad = i + 1;
+                            int PadIndex = i + 1;
                             
-                            if (Input.RightDeBounce(Dpad))
+                            if (Input.RightDeBounce(PadIndex))
                             {
                                 // mapSelection is passed by ref because the player's step may
                                 // change the shared map choice, not just this player's own
                                 // setting.
-                                MenuPlayers[Dpad].SelectForward(ref mapSelection);
+                                MenuPlayers[PadIndex].SelectForward(ref mapSelection);
 
-                                if (MenuPlayers[Dpad].actualStep == JaltaFen.MenuManager.PlayerStruct.step.NATION)
+                                if (MenuPlayers[PadIndex].actualStep == JaltaFen.MenuManager.PlayerStruct.step.NATION)
                                 {
                                     // HOST ONLY  - So unready everyone and
                                     // send the new map to all players
@@ -133,10 +133,10 @@ namespace JaltaFen
                                     Game.GameMan.GameNet.SendShipInfo();
                                 }
                             }
-                            else if (Input.LeftDeBounce(Dpad))
+                            else if (Input.LeftDeBounce(PadIndex))
                             {
-                                MenuPlayers[Dpad].SelectBackward(ref mapSelection);
-                                if (MenuPlayers[Dpad].actualStep == JaltaFen.MenuManager.PlayerStruct.step.NATION)
+                                MenuPlayers[PadIndex].SelectBackward(ref mapSelection);
+                                if (MenuPlayers[PadIndex].actualStep == JaltaFen.MenuManager.PlayerStruct.step.NATION)
                                 {
                                     // HOST ONLY  - So unready everyone and
                                     // send the new map to all players
@@ -321,18 +321,18 @@ namespace JaltaFen
         {
             if (RenderY < CreditFadeTop)
             {
-                // In the top band, temp rises from 0 at the screen edge to 1 at CreditFadeTop.
+                // In the top band, fade rises from 0 at the screen edge to 1 at CreditFadeTop.
                 // Lines above the screen are held at 0, so they are fully transparent.
-                float temp = RenderY / CreditFadeTop;
-                if (temp < 0.0f)
+                float fade = RenderY / CreditFadeTop;
+                if (fade < 0.0f)
                 {
-                    temp = 0;
+                    fade = 0;
                 }
                 // The square root makes alpha rise faster than red. For example, with
-                // CreditFadeTop 100 and RenderY 25: temp 0.25, tempfrac 0.5, colour (0.25, 0.5,
+                // CreditFadeTop 100 and RenderY 25: fade 0.25, fadeRoot 0.5, colour (0.25, 0.5,
                 // 0.375, 0.5).
-                float tempfrac = (float)Math.Sqrt((double)temp);
-                return new Color(temp, tempfrac, (tempfrac + temp) / 2, tempfrac);
+                float fadeRoot = (float)Math.Sqrt((double)fade);
+                return new Color(fade, fadeRoot, (fadeRoot + fade) / 2, fadeRoot);
             }
             if (RenderY > CreditFadeBottom)
             {
@@ -342,18 +342,18 @@ namespace JaltaFen
                     return new Color(0, 0, 0, 0);
                 }
                 // The bottom band mirrors the top one. For example, with CreditFadeTop 100,
-                // CreditFadeBottom 600 and RenderY 650: temp 0.5, tempfrac about 0.71.
-                float temp = (CreditFadeTop - (RenderY - CreditFadeBottom)) / CreditFadeTop;
-                if (temp > 1.0f)
+                // CreditFadeBottom 600 and RenderY 650: fade 0.5, fadeRoot about 0.71.
+                float fade = (CreditFadeTop - (RenderY - CreditFadeBottom)) / CreditFadeTop;
+                if (fade > 1.0f)
                 {
-                    temp = 1.0f;
+                    fade = 1.0f;
                 }
-                if (temp < 0.0f)
+                if (fade < 0.0f)
                 {
-                    temp = 0.0f;
+                    fade = 0.0f;
                 }
-                float tempfrac = (float)Math.Sqrt((double)temp);
-                return new Color(temp, tempfrac, (tempfrac + temp) / 2, tempfrac);
+                float fadeRoot = (float)Math.Sqrt((double)fade);
+                return new Color(fade, fadeRoot, (fadeRoot + fade) / 2, fadeRoot);
             }
             return Microsoft.Xna.Framework.Color.White;
         }

@@ -227,7 +227,7 @@ namespace JaltaFen
 
                 Game.MenuMan.FontSpriteBatch.Draw(PictureShip[MenuPlayers[controllerIndex].getShipModel()], ShipPos, Color.White);
 
-                Rectangle ArrowPos = new Rectangle(ShipPos.X - 34, P2RenderPos.Y + ArrowOFfset, 32, 32);
+                Rectangle ArrowPos = new Rectangle(ShipPos.X - 34, P2RenderPos.Y + ArrowOffset, 32, 32);
                 // During colour choice the arrows drop by ArrowOff2 to line up with the swatch row
                 // instead of the ship.
                 if (MenuPlayers[controllerIndex].getStep() == PlayerStruct.step.CHOOSE_COLOUR)
@@ -305,7 +305,7 @@ namespace JaltaFen
 
             Game.MenuMan.FontSpriteBatch.Draw(BackgroundPictures[2], MapPos, backgroundColor);
 
-            for (j = 0; j < 5; j++)
+            for (j = 0; j < MenuPlayers.Length; j++)
             {
                 if (Game.GameMan.IsInGame(j))
                 {
@@ -341,16 +341,16 @@ namespace JaltaFen
                 }
             }
 
-            Texture2D Mappig = CurRaceSelection.GetMapTexture();
+            Texture2D MapImage = CurRaceSelection.GetMapTexture();
 
             // The map's height comes from the texture's aspect ratio at a fixed 400 px width. A
             // 2:1 texture gives a 400x200 view, centred in the map panel.
-            float aspect = (float)Mappig.Width / (float)Mappig.Height;
+            float aspect = (float)MapImage.Width / (float)MapImage.Height;
 
             int MapViewHeight = (int)(MapViewWidth / aspect);
 
             drawMap(MapPos.X + (MapPos.Width - MapViewWidth) / 2, MapPos.Y + (MapPos.Height - MapViewHeight) / 2, 
-                    MapViewWidth, MapViewHeight, MapColour, Mappig);
+                    MapViewWidth, MapViewHeight, MapColour, MapImage);
 
             Game.MenuMan.FontSpriteBatch.End();
         }
@@ -360,10 +360,10 @@ namespace JaltaFen
             drawInRectangle(posX, posY, width, height, backgroundColour, MapTexture);
         }
 
-        void drawInRectangle(int posX, int posY, int width, int height, Color backgroundColour, Texture2D text)
+        void drawInRectangle(int posX, int posY, int width, int height, Color backgroundColour, Texture2D texture)
         {
-            Rectangle P2RenderPos = new Rectangle(posX, posY, width, height);
-            Game.MenuMan.FontSpriteBatch.Draw(text, P2RenderPos, backgroundColour);
+            Rectangle DrawRect = new Rectangle(posX, posY, width, height);
+            Game.MenuMan.FontSpriteBatch.Draw(texture, DrawRect, backgroundColour);
         }
 
         void SetCameraPos()
@@ -479,7 +479,7 @@ namespace JaltaFen
             // Here i counts joined players and picks the per-slot rotation and offset, while j is
             // the pad index. Rotation offsets are stored by pad, but Draw3DScene stores them by
             // slot.
-            for (j = 0; j < 5; j++)
+            for (j = 0; j < MenuPlayers.Length; j++)
             {
                 if (Game.GameMan.IsInGame(j))
                 {
@@ -522,7 +522,7 @@ namespace JaltaFen
 
             int SToR = 0;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MenuPlayers.Length; i++)
             {
                 if (Game.GameMan.IsInGame(i))
                 {
@@ -680,7 +680,7 @@ namespace JaltaFen
                             EffectiveTransitionFrac *= EffectiveTransitionFrac;
                             EffectiveTransitionFrac = 1.0f - EffectiveTransitionFrac;
 
-                            EffectiveTransitionFrac *= (float)TransAlphaValue;
+                            EffectiveTransitionFrac *= TransAlphaValue;
 
                             GameFrame.GameRenderer.Basic.Parameters["TintColor"].SetValue(new Vector4(EffectiveTransitionFrac, EffectiveTransitionFrac, EffectiveTransitionFrac, EffectiveTransitionFrac));
 

@@ -219,8 +219,7 @@ namespace JaltaFen
 				null,
 				null);
 			// Each debug target is drawn as a square DEBUG_width wide, laid out left to right.
-			int size = DEBUG_width;
-			Rectangle rect = new Rectangle(0, 0, DEBUG_width, size);
+			Rectangle rect = new Rectangle(0, 0, DEBUG_width, DEBUG_width);
 			if (Game.GameMan.DepthTexture != null)
 			{
 				spriteBatch.Draw(Game.GameMan.DepthTexture, rect, Color.White);
@@ -387,10 +386,10 @@ namespace JaltaFen
 			if (Game.MenuMan.GameStartCountUpCounter > 0 && mDialogActive != Dialog.eActive)
 			{
 				////////each player draw
-				float LC = GameStartCountLength - Game.MenuMan.GameStartCountUpCounter;
-				// LC counts down from 5000 ms; ceiling turns it into whole seconds, e.g. 5000
+				float TimeLeft = GameStartCountLength - Game.MenuMan.GameStartCountUpCounter;
+				// TimeLeft counts down from 5000 ms; ceiling turns it into whole seconds, e.g. 5000
 				// shows 5, 4001 shows 5, 4000 shows 4, 1 shows 1.
-				int WhatToDraw = (int)System.Math.Ceiling(LC * (1.0f / 1000.0f));
+				int WhatToDraw = (int)System.Math.Ceiling(TimeLeft * (1.0f / 1000.0f));
 				Game.MenuMan.FontSpriteBatch.DrawString(Game.MenuMan.MenuText, "Game Starting in " + (WhatToDraw).ToString(), StartingInPos, ColourToUse, 0.0f, Origin, 1.0f, SpriteEffects.None, 0f);
 			}
 			Game.MenuMan.FontSpriteBatch.End();
@@ -487,7 +486,7 @@ namespace JaltaFen
 				int ToPlayHeight = (int)(PictureShip[index].Height * ((float)PlayerBoxes.Width - (float)ExtraWidth) / (float)PictureShip[index].Width);
 				Rectangle ShipPictureRec = new Rectangle(PlayerBoxes.X + (ExtraWidth / 2), PlayerBoxes.Y + 5 - (ToPlayHeight - 100)/2, PlayerBoxes.Width - ExtraWidth, ToPlayHeight);
 				Game.MenuMan.FontSpriteBatch.Draw(PictureShip[index], ShipPictureRec, Color.White);
-				Rectangle ArrowRect = new Rectangle(ShipPictureRec.X - 34 - MPArrowOffX, PlayerBoxes.Y + MPArrowOFfset - 10, 32, 32);
+				Rectangle ArrowRect = new Rectangle(ShipPictureRec.X - 34 - MPArrowOffX, PlayerBoxes.Y + MPArrowOffset - 10, 32, 32);
 
 				// Pickers are only drawn for local gamers, and they all follow the step of the pad
 				// at SelectedPadIndex.
@@ -585,7 +584,7 @@ namespace JaltaFen
 			int ToShowWidth = ToTrackWidth;
 			// Preview height follows the map texture's aspect ratio at a fixed 400 width.
 			int ToShowHeight = (int)((float)ToShowWidth / AspectRatio);
-			drawMap(MapBoxes.X + ((MapBoxes.Width - ToTrackWidth) / 2), (int)LobbyMayOffsetY + MapBoxes.Y + ((MapBoxes.Height - ToShowHeight) / 2), ToTrackWidth, ToShowHeight, PlayerBoxBackground, toTexture);
+			drawMap(MapBoxes.X + ((MapBoxes.Width - ToTrackWidth) / 2), (int)LobbyMapOffsetY + MapBoxes.Y + ((MapBoxes.Height - ToShowHeight) / 2), ToTrackWidth, ToShowHeight, PlayerBoxBackground, toTexture);
 			Game.MenuMan.FontSpriteBatch.End();
 		}
 
