@@ -12,7 +12,7 @@ namespace GameFramework
             Normal,
             Free,
             LevelEditing,
-            // Read by the game, set by nothing yet.
+            // Read by the game; nothing sets them.
             CM_Satelite,
             CAMERA_RACE_BOOST
         }
