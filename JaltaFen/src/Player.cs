@@ -246,7 +246,7 @@ namespace JaltaFen
         /// <summary>
         /// Offset on the constructed camera for velocity and speed shifts
         /// </summary>
-        private Vector3 CamOffset = new Vector3((float)0, (float)0, (float)0);
+        private Vector3 CamOffset = new Vector3(0, 0, 0);
         /// <summary>
         /// How quickly dows the camera offset damp back to zero 
         /// </summary>
@@ -262,20 +262,20 @@ namespace JaltaFen
         /// <summary>
         /// Where we are on this players ship's armour. 3 is complete, 0 is no armour, thus dead.
         /// </summary>
-        public float ArmourLevel = (float)3;
+        public float ArmourLevel = 3;
         /// <summary>
         /// What is the level of boost 3 is full, 0 is none.
         /// </summary>
-        public float BoostLevel = (float)3;
+        public float BoostLevel = 3;
         /// <summary>
         /// How quickly can this ship get up to the maximum speed?
         /// Basically a multiplier on the power applied to the rigidbody.
         /// </summary>
-        public float PlayerForceFactor = (float)3614;
+        public float PlayerForceFactor = 3614;
         /// <summary>
         /// Rotational factor for turning
         /// </summary>
-        public float AngVelFac = (float)-25;
+        public float AngVelFac = -25;
         /// <summary>
         /// Percentage increment of stick to angular velocity
         /// </summary>
@@ -753,8 +753,8 @@ namespace JaltaFen
             // smoothing from the old position.
             OldRenderPos = RenderPos = Pos = new Vector2(V.X, V.Y);
             mRenderOffset = Vector2.Zero;
-            ArmourLevel = (float)3;
-            BoostLevel = (float)3;
+            ArmourLevel = 3;
+            BoostLevel = 3;
             Dims = Ship.Dims;
             // Cuts the height map's camera so it does not animate in from the old view.
             Game.GameMan.mHeightMapObj.CutCamera();
