@@ -316,10 +316,6 @@ namespace JaltaFen
         public eViewType ViewType = eViewType.eFullScreen;
 
         public const float PhysicsFactor = 1;
-        /// <summary>
-        /// Also used as a collision category bit. 16 is Category.Cat5, which keeps barrier bodies
-        /// out of the Cat1 to Cat3 groups they collide with.
-        /// </summary>
         public const int  MAX_PLAYERS = 16;
         public const int ShadowMapSize = 1024;
         public const int MaxNumSplits = 3;
@@ -663,7 +659,7 @@ namespace JaltaFen
 
                     // Barrier segments sit in their own category and only collide with categories
                     // 1 to 3. They never collide with each other.
-                    bod.CollisionCategories = (Category)MAX_PLAYERS;
+                    bod.CollisionCategories = Category.Cat5;
                     bod.CollidesWith = Category.Cat1 | Category.Cat2 | Category.Cat3;
 
                     Game.GameMan.BarrierBodies[i].Add(bod);

@@ -778,13 +778,13 @@ namespace JaltaFen.RENNERIXFluidSim
                             Obj.ObjDef.RenderFunc(Obj, Pass);
                         }
                         else
-                            if ((Obj.ObjDef.Behaviour & 8) > 0 && Pass == GameManager.eRenderPass.eMainLight)
+                            if ((Obj.ObjDef.Behaviour & (int)Behaviour.USE_BARRIER_TEXTURE) > 0 && Pass == GameManager.eRenderPass.eMainLight)
                             {
                                 GameFramework.GameFrame.GameRenderer.RenderModelOverrideTex(ref
                                    Obj.Transform, Mod, GameFramework.GameFrame.GameRenderer.BasicLit, this.BarrierTex[(int)(this.WallTexFrame * 2.0f) & 3]);
                             }
                             else
-                                if ((Obj.ObjDef.Behaviour & 4) > 0)
+                                if ((Obj.ObjDef.Behaviour & (int)Behaviour.USE_ENVIRONMENT_TEXTURE) > 0)
                                 {
                                     // This only effects Textured versions
                                     if (Game.GameMan.CurLevelInfo.TextureSet >= 2)
